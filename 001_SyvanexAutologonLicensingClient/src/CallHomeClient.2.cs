@@ -120,7 +120,7 @@ public sealed class CallHomeClient
         {
             // Only network faults and timeouts land here; a cancel requested through ct propagates
             // unchanged.
-            throw new CallHomeException("unreachable", "LicenseGate unreachable: " + ex.Message, null, retryable: true);
+            throw new CallHomeException("unreachable", "LicenseGate unreachable: " + ex.Message, null, isTransient: true);
         }
 
         if (resp.IsSuccessStatusCode)

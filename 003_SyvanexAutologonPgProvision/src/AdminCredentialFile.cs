@@ -12,5 +12,5 @@ public static class AdminCredentialFile
         $"Host={host};Port={port};Database={db};Username={user};Password={password}";
 
     public static string BuildJson(string connectionString) =>
-        JsonSerializer.Serialize(new { connectionString }, new JsonSerializerOptions { WriteIndented = true });
+        JsonSerializer.Serialize(new { ConnectionString = connectionString }, new JsonSerializerOptions { WriteIndented = true });
 }

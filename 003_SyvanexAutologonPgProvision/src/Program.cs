@@ -22,9 +22,9 @@ static int Run(string[] args)
                     PgBin: cmd.Options["pgbin"],
                     DataDir: cmd.Options["data"],
                     Port: int.Parse(cmd.Options["port"]),
-                    ServiceRoleName: cmd.Options.GetValueOrDefault("role", "autologon"),
-                    DatabaseName: cmd.Options.GetValueOrDefault("db", "autologon"),
-                    AdminCredentialFilePath: cmd.Options["admin-file"],
+                    Role: cmd.Options.GetValueOrDefault("role", "autologon"),
+                    Db: cmd.Options.GetValueOrDefault("db", "autologon"),
+                    AdminFile: cmd.Options["admin-file"],
                     ServiceName: cmd.Options.GetValueOrDefault("service", "SyvanexAutologonPg")));
             }
             case "check":
@@ -40,11 +40,11 @@ static int Run(string[] args)
             case "upgrade-minor":
             {
                 // A minor upgrade passes no DataDirLock, so it does not re-lock any folders.
-                var up = new Upgrader(new ProcessRunner(), new SystemProbe(), new RealFileSystem(), locks: null);
+                var up = new Upgrader(new ProcessRunner(), new SystemProbe(), new RealFileSystem(), dataDirLock: null);
                 return up.UpgradeMinor(new MinorUpgradeOptions(
                     PgBin: cmd.Options["pgbin"],
                     DataDir: cmd.Options["data"],
-                    ServiceRoleName: cmd.Options.TryGetValue("role", out var role) ? role : "autologon",
+                    Role: cmd.Options.TryGetValue("role", out var role) ? role : "autologon",
                     ServiceName: cmd.Options.TryGetValue("service", out var serviceName) ? serviceName : "SyvanexAutologonPg"));
             }
             case "upgrade-major":
@@ -57,27 +57,27 @@ static int Run(string[] args)
                     OldPgBin: cmd.Options["old-pgbin"],
                     NewPgBin: cmd.Options["new-pgbin"],
                     DataDir: cmd.Options["data"],
-                    ServiceRoleName: cmd.Options.TryGetValue("role", out var mroleName) ? mroleName : "autologon",
+                    Role: cmd.Options.TryGetValue("role", out var mroleName) ? mroleName : "autologon",
                     ServiceName: cmd.Options.TryGetValue("service", out var mserviceName) ? mserviceName : "SyvanexAutologonPg",
-                    BackupRoot: cmd.Options.GetValueOrDefault("backup", ""),
-                    AdminCredentialFilePath: cmd.Options["admin-file"],
-                    DatabaseName: cmd.Options.GetValueOrDefault("db", "autologon")));
+                    BackupDir: cmd.Options.GetValueOrDefault("backup", ""),
+                    AdminFile: cmd.Options["admin-file"],
+                    Db: cmd.Options.GetValueOrDefault("db", "autologon")));
             }
             case "upgrade-major-rollback":
             {
-                var up = new Upgrader(new ProcessRunner(), new SystemProbe(), new RealFileSystem(), locks: null);
+                var up = new Upgrader(new ProcessRunner(), new SystemProbe(), new RealFileSystem(), dataDirLock: null);
                 return up.RollbackMajor(new MajorRollbackOptions(
                     DataDir: cmd.Options["data"],
                     ServiceName: cmd.Options.GetValueOrDefault("service", "SyvanexAutologonPg"),
-                    BackupRoot: cmd.Options.GetValueOrDefault("backup", "")));
+                    BackupDir: cmd.Options.GetValueOrDefault("backup", "")));
             }
             case "uninstall":
             {
                 var unD = new UninstallOptions(
                     DataDir: cmd.Options["data"],
-                    AdminCredentialFilePath: cmd.Options.GetValueOrDefault("admin-file", ""),
+                    AdminFile: cmd.Options.GetValueOrDefault("admin-file", ""),
                     ServiceName: cmd.Options.GetValueOrDefault("service", "SyvanexAutologonPg"),
-                    PurgeBackupSibling: cmd.Options.ContainsKey("purge"));
+                    Purge: bool.Parse(cmd.Options.GetValueOrDefault("purge", "false")));
                 return new Uninstaller(new ProcessRunner(), new SystemProbe(), new RealFileSystem()).Uninstall(unD);
             }
             // An empty verb means no arguments were given, so the usage text is printed.

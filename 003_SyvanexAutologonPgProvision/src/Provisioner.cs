@@ -83,7 +83,7 @@ public sealed class Provisioner
             if (start.ExitCode != 0) throw new InvalidOperationException("service start failed: " + start.Output);
 
             // 5. wait, then create the SSPI-only role and the database
-            if (!ClusterVerification.WaitForDatabase(_runner, o.PgBin, o.Port, superPw))
+            if (!ClusterVerification.WaitForDatabase(_runner, o.PgBin, o.Port, superPw, "postgres"))
                 throw new InvalidOperationException("database did not become ready");
             // The role gets no password, so the SSPI lines in pg_hba are its only way in.
             var r1 = Psql(o, superPw, $"CREATE ROLE {o.Role} LOGIN;");
@@ -177,7 +177,7 @@ public sealed class Provisioner
             var start = _runner.Run("sc.exe", ["start", o.ServiceName]);
             if (start.ExitCode != 0) throw new InvalidOperationException("service start failed: " + start.Output);
 
-            if (!ClusterVerification.WaitForDatabase(_runner, o.PgBin, o.Port, superPw))
+            if (!ClusterVerification.WaitForDatabase(_runner, o.PgBin, o.Port, superPw, "postgres"))
                 throw new InvalidOperationException("kept database did not become ready");
 
             // Enforce on the kept cluster the same postures Provision does on a fresh one. If this
