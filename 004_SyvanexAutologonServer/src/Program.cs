@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 using Microsoft.EntityFrameworkCore;
 using Syvanex.Autologon.Server.Data;
@@ -232,28 +233,6 @@ public class Program
                 options.Listen(IPAddress.Loopback, adminPort);
                 options.Listen(IPAddress.IPv6Loopback, adminPort);
             }
-
-            // Console (HTTPS) port: the explicit `Console:Port` config value, otherwise the
-            // HTTPS port from the server settings. Resolved once here at startup.
-            var serverSettings = options.ApplicationServices.GetRequiredService<ServerSettingsService>();
-            // Reading Snapshot here assumes the settings are already loaded; changing the port in
-            // settings takes effect only after a restart.
-            var consolePort = cfg.GetValue<int?>("Console:Port")
-                              ?? serverSettings.Snapshot.HttpsPort;
-
-            // Plain HTTP listener on the HTTP port from the server settings.
-            var httpPort = serverSettings.Snapshot.HttpPort;
-            options.ListenAnyIP(httpPort);
-
-            // The selector reads the holder's current context on every new handshake.
-            var chain = options.ApplicationServices.GetRequiredService<ConsoleCertificateHolder>();
-            // Returning the holder's current context per handshake lets a renewed or switched
-            // certificate apply to new connections without restarting the listener.
-            options.ListenAnyIP(consolePort, listen => listen.UseHttps(
-                (_, _, _, _) => ValueTask.FromResult(new SslServerAuthenticationOptions
-                {
-                    ServerCertificateContext = chain.Context
-                }), new object()));
         });
 
         var app = builder.Build();
@@ -279,6 +258,34 @@ public class Program
             // certificate mode and FQDN come from them.
             scope.ServiceProvider.GetRequiredService<ConsoleCertificateHolder>().ReloadForCurrentMode();
             await scope.ServiceProvider.GetRequiredService<LocalAccountService>().EnsureBootstrapAdminsAsync(app.Configuration);
+        }
+
+        // Console listeners. Kestrel's options are built with the app, before the startup block
+        // has loaded the server settings, so these are added to them only now.
+        {
+            var options = app.Services.GetRequiredService<IOptions<KestrelServerOptions>>().Value;
+            var cfg = app.Configuration;
+            // Console (HTTPS) port: the explicit `Console:Port` config value, otherwise the
+            // HTTPS port from the server settings. Resolved once here at startup.
+            var serverSettings = options.ApplicationServices.GetRequiredService<ServerSettingsService>();
+            // The settings were loaded by the startup block above; changing the port in settings
+            // takes effect only after a restart.
+            var consolePort = cfg.GetValue<int?>("Console:Port")
+                              ?? serverSettings.Snapshot.HttpsPort;
+
+            // Plain HTTP listener on the HTTP port from the server settings.
+            var httpPort = serverSettings.Snapshot.HttpPort;
+            options.ListenAnyIP(httpPort);
+
+            // The selector reads the holder's current context on every new handshake.
+            var chain = options.ApplicationServices.GetRequiredService<ConsoleCertificateHolder>();
+            // Returning the holder's current context per handshake lets a renewed or switched
+            // certificate apply to new connections without restarting the listener.
+            options.ListenAnyIP(consolePort, listen => listen.UseHttps(
+                (_, _, _, _) => ValueTask.FromResult(new SslServerAuthenticationOptions
+                {
+                    ServerCertificateContext = chain.Context
+                }), new object()));
         }
 
         // Order matters: proxy handling must set the client address and scheme before headers,

@@ -52,7 +52,8 @@ public static class BreakGlassCommand
         using var loggerFactory = LoggerFactory.Create(b =>
         {
             b.AddConsole();
-            try { b.AddEventLog(new Microsoft.Extensions.Logging.EventLog.EventLogSettings { SourceName = "Syvanex Autologon Server" }); } catch { }
+            // The event log exists only on Windows; elsewhere its logger throws when created.
+            try { if (OperatingSystem.IsWindows()) b.AddEventLog(new Microsoft.Extensions.Logging.EventLog.EventLogSettings { SourceName = "Syvanex Autologon Server" }); } catch { }
         });
         var logger = loggerFactory.CreateLogger<LocalAccountService>();
 

@@ -67,7 +67,7 @@ public static class EnrollmentEndpoint
                 return await EnrollDomainAsync(request, machine, db, ca, configService,
                     adLookup, log, ct);
 
-            case MachineAuthStatus.NotPresent:
+            case MachineAuthStatus.NoAttempt:
                 return await EnrollWorkgroupAsync(request, http, db, ca, configService,
                     security, log, ct);
 

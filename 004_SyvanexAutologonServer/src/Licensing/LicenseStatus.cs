@@ -62,6 +62,12 @@ public sealed record LicenseStatus
     public bool IsOverage => OverageAgentIds.Count > 0 || ActiveAgentCount > SeatLimit;
 
     /// <summary>
+    /// True when seats are enforced, i.e. an agent count limit applies; every tier has one, so each
+    /// agent has a seat status (seated, overage or none).
+    /// </summary>
+    public bool Enforced => EnforcementLimit > 0;
+
+    /// <summary>
     /// Populated only when the configured <c>license.bin</c> exists but failed to decode.
     /// Null when the file is absent.
     /// </summary>

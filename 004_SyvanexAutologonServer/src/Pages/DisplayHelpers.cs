@@ -24,8 +24,10 @@ public static class DisplayHelpers
     public static string DateTimeFormat => DateFormat + " " + TimeFormat;
 
     // Derived from TimeFormat rather than hardcoded: only the ":mm" part is
-    // extended with seconds, so the rest of the configured clock stays as is.
-    private static string TimeFormatSeconds => TimeFormat.Replace(":mm", ":mm:ss");
+    // extended with seconds (unless the format already shows them), so the rest of the
+    // configured clock stays as is.
+    private static string TimeFormatSeconds =>
+        TimeFormat.Contains(":ss") ? TimeFormat : TimeFormat.Replace(":mm", ":mm:ss");
 
     /// <summary>
     /// Milliseconds build on the seconds form, so they only appear when TimeFormat contains ":mm";

@@ -40,7 +40,7 @@ public class IndexModel(
         // The stale cutoff is measured back from the same "now" that the banner and the counts
         // below use, so all of them judge against one instant.
         var caStatus = await caRotation.GetStatusAsync(ct,
-            staleCutoffUtc: now - TimeSpan.FromDays(caOptions.AgentStaleDays));
+            staleCutoff: now - TimeSpan.FromDays(caOptions.AgentStaleDays));
         CaBanner = CaAutoRotationPolicy.Banner(caStatus, now, caOptions);
 
         AgentCount = await db.Agents.CountAsync(ct);

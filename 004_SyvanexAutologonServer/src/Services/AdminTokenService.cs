@@ -91,8 +91,8 @@ public sealed class AdminTokenService
 
     /// <summary>Masked snapshot for the console show/rotate dialog. Never returns the full token.</summary>
     public AdminTokenInfo GetInfo() => new(
-        HasToken: _current is not null,
-        MaskedValue: Mask(_current),
+        Exists: _current is not null,
+        Masked: Mask(_current),
         CreatedAt: _row?.CreatedAt,
         RotatedAt: _row?.RotatedAt,
         RotatedBy: _row?.RotatedBy);

@@ -81,6 +81,11 @@ public static class AgentClonePolicy
     }
 
     /// <summary>
+    /// A suspected clone gets no config, credentials or commands until an admin resolves it.
+    /// </summary>
+    public static bool Withholds(Agent agent) => agent.CloneSuspectedAt != null;
+
+    /// <summary>
     /// Clear the quarantine and promote the newest fingerprint to the pin.
     /// </summary>
     public static void AcceptCurrentMachine(Agent agent)

@@ -5,6 +5,12 @@ using System.Text;
 
 public sealed record MsiProductInfo(string UpgradeCode, string ProductVersion);
 
+/// <summary>Reads an MSI's product properties; null when the package cannot be read.</summary>
+public interface IMsiPropertyReader
+{
+    MsiProductInfo? Read(string path);
+}
+
 /// <summary>
 /// Locates the agent MSI the hub distributes to workstations. The packaged
 /// installer lives in <c>&lt;base&gt;/agent-package</c> and is chosen by scanning that directory, reading each MSI's

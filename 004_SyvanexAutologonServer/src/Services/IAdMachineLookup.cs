@@ -1,5 +1,21 @@
 namespace Syvanex.Autologon.Server.Services;
 
+/// <summary>Resolves an enrolling machine's SID against the configured AD domains.</summary>
+public interface IAdMachineLookup
+{
+    Task<AdMachineLookupResult> FindBySidAsync(string sid, CancellationToken ct);
+}
+
+/// <summary>How a SID lookup ended.</summary>
+public enum AdMachineLookupStatus
+{
+    Found,
+    NotFound,
+    Disabled,
+    NotConfigured,
+    ConnectorUnavailable,
+}
+
 /// <summary>One machine, as the directory describes it right now.</summary>
 public sealed record AdMachineRecord(
     /// <summary>The SID in string form — the same <c>S-1-5-21-…-RID</c> form agents send.</summary>

@@ -16,18 +16,6 @@ public enum LocalLoginOutcome
 }
 
 /// <summary>
-/// Result of a local password check, including the lockout end so the page can
-/// surface a friendly "try again after X" message. Only populated on lockout.
-/// </summary>
-public sealed record LocalLoginResult(
-    LocalLoginOutcome Outcome,
-    AdminUser? User = null,
-    DateTimeOffset? LockedUntilUtc = null)
-{
-    public static LocalLoginResult Invalid { get; } = new(LocalLoginOutcome.Invalid);
-}
-
-/// <summary>
 /// Outcome of a local second-factor (TOTP or passkey) check. Same lockout
 /// semantics as the password path: lock is shared with the password counter
 /// so the cumulative attempt budget is the same regardless of factor.

@@ -263,7 +263,7 @@ public sealed class SsoSettingsService
         if (haveSecret)
         {
             // A decrypt failure keeps the snapshot usable but with an empty secret and
-            // ClientSecretUsable false, so the admin sees the problem instead of SSO failing to
+            // HasClientSecret false, so the admin sees the problem instead of SSO failing to
             // load at all.
             try { secret = Encoding.UTF8.GetString(Unprotect(row.ClientSecretProtected!)); }
             catch (CryptographicException ex)
@@ -294,7 +294,7 @@ public sealed class SsoSettingsService
             EmailClaim: string.IsNullOrWhiteSpace(row.EmailClaim) ? "email" : row.EmailClaim.Trim(),
             DisplayNameClaim: string.IsNullOrWhiteSpace(row.DisplayNameClaim) ? "name" : row.DisplayNameClaim.Trim(),
             GroupsClaim: string.IsNullOrWhiteSpace(row.GroupsClaim) ? "groups" : row.GroupsClaim.Trim(),
-            ClientSecretUsable: haveSecret,
+            HasClientSecret: haveSecret,
             UpdatedAt: row.UpdatedAt, UpdatedBy: row.UpdatedBy);
     }
 

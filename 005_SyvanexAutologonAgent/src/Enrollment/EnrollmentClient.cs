@@ -379,11 +379,14 @@ public sealed class EnrollmentClient
             LogonSchedule = b.LogonSchedule,
             AutoRelogon = b.AutoRelogon,
             LockAfterLogon = b.LockAfterLogon,
+            CloseProgramsBeforeLogoff = b.CloseProgramsBeforeLogoff,
+            SuppressNativeAutoLogon = b.SuppressNativeAutoLogon,
             HandleLegalNotice = b.HandleLegalNotice,
             HandleCtrlAltDel = b.HandleCtrlAltDel,
             RotationEnabled = b.RotationEnabled,
             RotationSchedule = b.RotationSchedule,
             ScheduleJson = b.ScheduleJson,
+            Diagnostics = b.Diagnostics,
             LastRotatedAt = b.LastRotatedAt,
         };
     }

@@ -36,6 +36,12 @@ public sealed class IpcServer
                 await AcceptClientAsync(ct);
             }
             catch (OperationCanceledException) { break; }
+            // The pipe's ACL exists only on Windows; retrying could never succeed and would spin.
+            catch (PlatformNotSupportedException ex)
+            {
+                _log.LogWarning(ex, "IPC is not available on this platform");
+                break;
+            }
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "IPC accept error");

@@ -177,6 +177,8 @@ public sealed class PollLoop
             LogonSchedule    = body.LogonSchedule,
             AutoRelogon      = body.AutoRelogon,
             LockAfterLogon   = body.LockAfterLogon,
+            CloseProgramsBeforeLogoff = body.CloseProgramsBeforeLogoff,
+            SuppressNativeAutoLogon   = body.SuppressNativeAutoLogon,
             HandleLegalNotice = body.HandleLegalNotice,
             HandleCtrlAltDel = body.HandleCtrlAltDel,
             RotationEnabled  = body.RotationEnabled,

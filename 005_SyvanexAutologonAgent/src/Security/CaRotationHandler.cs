@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
 using Syvanex.Autologon.Agent.Enrollment;
 using Syvanex.Autologon.Shared.Protocol;

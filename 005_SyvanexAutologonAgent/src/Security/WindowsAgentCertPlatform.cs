@@ -30,7 +30,7 @@ public sealed class WindowsAgentCertPlatform : IAgentCertPlatform
                 store.Remove(c);
     }
 
-    public (RSA Key, Action DiscardKey) CreateClientKey()
+    public (RSA Key, Action Release) CreateClientKey()
     {
         var (rsa, keyName) = EnrollmentClient.CreateMachineKey();
         return (rsa, () => EnrollmentClient.TryDeleteKey(keyName));

@@ -385,15 +385,15 @@ public sealed class SessionMonitor
 
         switch (f.Action)
         {
-            case ScheduleAction.ForceLogon:
+            case ScheduleAction.Logon:
                 ForceKioskLogon(cfg);
                 break;
-            case ScheduleAction.ForceLogoff:
+            case ScheduleAction.Logoff:
                 // Close running user programs first when cfg.CloseProgramsBeforeLogoff is set
                 // (default on).
                 SessionHelper.LogoffAllActiveSessions(cfg?.CloseProgramsBeforeLogoff ?? true, _log);
                 break;
-            case ScheduleAction.LockConsole:
+            case ScheduleAction.Lock:
                 if (!SessionHelper.LockConsoleSession())
                 {
                     _log.LogWarning("Scheduled lock: no console session to lock (or launch failed)");

@@ -9,10 +9,9 @@ public class Credential
     public string Username { get; set; } = "";
 
     /// <summary>
-    /// Domain is a non-nullable string with no initialiser, so a fresh instance holds null here
-    /// until one is assigned.
+    /// Domain of an ActiveDirectory account; null for a local account.
     /// </summary>
-    public string Domain { get; set; }
+    public string? Domain { get; set; }
 
     /// <summary>
     /// Defaults to an empty array rather than null, so code reading a new instance never meets a

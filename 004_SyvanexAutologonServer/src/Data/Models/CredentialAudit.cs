@@ -9,10 +9,10 @@ public class CredentialAudit
     public string Hostname { get; set; } = "";
     public string Username { get; set; } = "";
     /// <summary>
-    /// Unlike Hostname and Username, Domain has no empty-string default and is null on a fresh
-    /// instance.
+    /// Unlike Hostname and Username, Domain has no empty-string default: it is null for a local
+    /// account.
     /// </summary>
-    public string Domain { get; set; }
+    public string? Domain { get; set; }
     public CredentialAuditAction Action { get; set; }
     public bool Success { get; set; }
     /// <summary>

@@ -102,7 +102,7 @@ public class MfaModel : PageModel
     }
 
     var totpOutcome = await accounts.VerifyTotpAsync(user, Code, ct);
-    if (totpOutcome != MfaVerifyOutcome.Verified)
+    if (totpOutcome != MfaVerifyOutcome.Success)
     {
       // Lockout gets its own message; every other failure reads the same as a wrong code.
       ErrorMessage = totpOutcome == MfaVerifyOutcome.LockedOut

@@ -273,6 +273,9 @@ public class ProfileModel : PageModel
         };
         claims.AddRange(AdminUserProvisioner.BuildClaims(user));
         claims.Add(new Claim("autologon:mfa", user.MfaEnabled ? "true" : "false"));
+        // A forced MFA enrolment stays in force until a factor is enrolled.
+        if (!user.MfaEnabled && User.FindFirstValue("autologon:mustEnrollMfa") == "true")
+            claims.Add(new Claim("autologon:mustEnrollMfa", "true"));
         // The name and role claim types are set so that User.Identity.Name and role checks use
         // these claims.
         var identity = new ClaimsIdentity(claims, "ConsoleCookie", ClaimTypes.Name, ClaimTypes.Role);

@@ -139,7 +139,7 @@ public class ConfigModel : PageModel
         if (string.IsNullOrWhiteSpace(Cred.Username) || string.IsNullOrEmpty(Cred.Password))
             return Fail(id, "Username and password are required to set a credential.");
 
-        if (credType == Syvanex.Autologon.Server.Data.Models.CredentialType.ActiveDirectory)
+        if (credType == Syvanex.Autologon.Shared.Protocol.CredentialType.ActiveDirectory)
         {
             // The AD domain is required and must be one of the configured AD domains.
             var chosen = Blank(Cred.Domain);
@@ -183,7 +183,7 @@ public class ConfigModel : PageModel
         // This stores the domain as the operator submitted it, trimmed. It may be the NetBIOS
         // form, not domainConfig.Domain. Non-AD types always get null here, so switching a
         // credential away from AD clears a stale domain.
-        areaConfig.Credential.Domain = credType == Syvanex.Autologon.Server.Data.Models.CredentialType.ActiveDirectory ? Blank(Cred.Domain) : null;
+        areaConfig.Credential.Domain = credType == Syvanex.Autologon.Shared.Protocol.CredentialType.ActiveDirectory ? Blank(Cred.Domain) : null;
         // The password is re-encrypted on every credential save, so there is no path that keeps
         // the previous ciphertext.
         areaConfig.Credential.EncryptedPassword = AgentConfigService.EncryptPassword(Cred.Password);
@@ -282,7 +282,7 @@ public class ConfigModel : PageModel
             HasCredential = true;
             CredentialType = cred.Type.ToString();
             CredentialUsername = cred.Username;
-            CredentialIsLocal = cred.Type == Syvanex.Autologon.Server.Data.Models.CredentialType.LocalAccount;
+            CredentialIsLocal = cred.Type == Syvanex.Autologon.Shared.Protocol.CredentialType.LocalAccount;
             // prefill the form with the current values EXCEPT the password (never echoed)
             Cred.Type = cred.Type.ToString();
             Cred.Username = cred.Username;

@@ -69,7 +69,7 @@ public partial class DiagnosticsModel : PageModel
     [BindProperty(SupportsGet = true)]
     public string? Source { get; set; }
 
-    [BindProperty(SupportsGet = true, Name = "page")]
+    [BindProperty(SupportsGet = true, Name = "p")]
     public int PageNumber { get; set; } = 1;
 
     [BindProperty(SupportsGet = true, Name = "size")]

@@ -26,7 +26,7 @@ public class IndexModel : PageModel
     [BindProperty(SupportsGet = true)] public string? Q { get; set; }
     [BindProperty(SupportsGet = true)] public string? State { get; set; }
     [BindProperty(SupportsGet = true)] public string? Success { get; set; }
-    [BindProperty(SupportsGet = true, Name = "page")] public int PageNumber { get; set; }
+    [BindProperty(SupportsGet = true, Name = "p")] public int PageNumber { get; set; }
     [BindProperty(SupportsGet = true, Name = "size")] public int Size { get; set; }
 
     public async Task OnGetAsync(CancellationToken ct)

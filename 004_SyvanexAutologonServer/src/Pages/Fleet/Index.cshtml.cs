@@ -27,7 +27,7 @@ public class IndexModel(AutologonDbContext db, LicenseService licenseService,
 
     [BindProperty(SupportsGet = true)] public string? AllowListed { get; set; }
     [BindProperty(SupportsGet = true)] public string? Seat { get; set; }
-    [BindProperty(SupportsGet = true, Name = "page")] public int PageNumber { get; set; } = 1;
+    [BindProperty(SupportsGet = true, Name = "p")] public int PageNumber { get; set; } = 1;
     [BindProperty(SupportsGet = true, Name = "size")] public int Size { get; set; } = 20;
     /// <summary>Shown as the banner. Survives the redirect.</summary>
     [TempData] public string? StatusMessage { get; set; }
@@ -103,17 +103,18 @@ public class IndexModel(AutologonDbContext db, LicenseService licenseService,
             .ToHashSet();
 
         Agents = page.Select(a => new Row(
-            a.Id, a.Hostname ?? a.CertificateThumbprint, a.Group?.Name ?? "-",
-            a.GroupId, a.EnrollmentState, a.IsAllowListed, a.LastSeen,
-            a.CurrentConfigVersion, a.Config?.ConfigVersion ?? 0,
-            (a.Config?.ConfigVersion ?? 0) >= a.CurrentConfigVersion && a.Config is not null,
-            a.ClientCertificateExpiry, a.ClientCertificateExpiry < cutoff,
+            a.Id, a.Hostname ?? a.CertThumbprint, a.Group?.Name ?? "-",
+            a.GroupId, a.EnrollmentState, a.IsAllowListed, a.LastSeenAt,
+            a.Config?.ConfigVersion ?? 0, a.LastKnownConfigVersion,
+            a.LastKnownConfigVersion >= (a.Config?.ConfigVersion ?? 0) && a.Config is not null,
+            a.CertExpiry, a.CertExpiry < cutoff,
             !license.Enforced ? "-"
                 : license.OverageAgentIds.Contains(a.Id) ? "OVER"
                 : license.LicensedAgentIds.Contains(a.Id) ? "seated" : "no seat",
-            a.Config?.Credential?.Username, a.Config?.Credential?.Type, a.IdentityClass,
+            a.Config?.Credential?.Username, a.Config?.Credential?.Type.ToString(), a.IdentityClass,
             a.Hostname is not null && collidingHostnames.Contains(a.Hostname.ToLower()),
-            a.CloneSuspected, a.AutoLogonFailure, a.CtrlAltDelBlocked)).ToList();
+            a.CloneSuspectedAt is not null, a.AutoLogonFailureReason,
+            CtrlAltDelBlock.IsBlocked(a, a.Config, a.Group))).ToList();
 
         Pager = new PagerModel { Page = PageNumber, Size = size, TotalCount = TotalCount,
             RouteValues = BuildRouteValues(), FormId = "fleetFilters" };

@@ -30,6 +30,10 @@ public class DetailsModel : PageModel
     public Group? Group { get; private set; }
     public List<AgentRow> Agents { get; private set; }
 
+    /// <summary>Banner set by Edit, carried across its redirect.</summary>
+    [TempData] public string? StatusMessage { get; set; }
+    [TempData] public bool StatusIsError { get; set; }
+
     public async Task<IActionResult> OnGetAsync(Guid id, CancellationToken ct)
     {
         var g = await _db.Groups.AsNoTracking()

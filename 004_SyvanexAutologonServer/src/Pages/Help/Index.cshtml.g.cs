@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(global::Syvanex.Autologon.Server.Pages.Help.Pages_Help_Index), @"mvc.1.0.razor-page", @"/Pages/Help/Index.cshtml")]
 
 namespace Syvanex.Autologon.Server.Pages.Help
 {

@@ -41,7 +41,7 @@ public class ServerLogModel : PageModel
     [BindProperty(SupportsGet = true)] public ServerLogCategory? Category { get; set; }
 
     /// <summary>1-based page number.</summary>
-    [BindProperty(SupportsGet = true, Name = "page")] public int PageNumber { get; set; }
+    [BindProperty(SupportsGet = true, Name = "p")] public int PageNumber { get; set; }
 
     /// <summary>Rows per page; must be one of <see cref="PagerModel.PageSizes"/>.</summary>
     [BindProperty(SupportsGet = true, Name = "size")] public int Size { get; set; }

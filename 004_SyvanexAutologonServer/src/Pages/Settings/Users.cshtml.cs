@@ -50,7 +50,7 @@ public class UsersModel : PageModel
     {
         var (ok, err) = await _accounts.CreateLocalAsync(
             New.Username, New.Email ?? string.Empty, New.DisplayName ?? string.Empty, New.Role,
-            New.Password, mustChangePassword: true, ct);
+            New.Password, mustChange: true, ct);
         if (ok) _log.LogInformation("Console: local user '{Username}' ({Role}) created by {Who}", New.Username, New.Role, User.Identity?.Name);
         return Done(ok, err, ok ? $"Local user '{New.Username}' created (must change password at first sign-in)." : null);
     }

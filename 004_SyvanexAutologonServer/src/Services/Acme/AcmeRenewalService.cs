@@ -57,9 +57,10 @@ public sealed class AcmeRenewalService(
         if (certMode.Mode != ConsoleCertMode.Acme) return;
 
         var row = await settings.GetRowAsync(ct);
-        // An empty SecretProtected counts as "not set up", so an enabled but half-configured ACME
-        // mode stays quiet instead of failing every tick.
-        if (row is null || string.IsNullOrWhiteSpace(row.Domains) || row.SecretProtected.Length == 0)
+        // An empty SecretProtected counts as "not set up" for DNS-01 (HTTP-01 needs no secret), so an
+        // enabled but half-configured ACME mode stays quiet instead of failing every tick.
+        if (row is null || string.IsNullOrWhiteSpace(row.Domains)
+            || (row.ChallengeType == Data.Models.AcmeChallengeType.Dns01 && row.SecretProtected.Length == 0))
         {
             log.LogDebug("ACME mode is on but not fully configured — skipping renewal tick");
             return;

@@ -1,5 +1,6 @@
 using Certes;
 using Certes.Acme;
+using Certes.Acme.Resource;
 using Microsoft.EntityFrameworkCore;
 using Syvanex.Autologon.Server.Data;
 using Syvanex.Autologon.Server.Data.Models;

@@ -96,8 +96,8 @@ public sealed class AcmeSettingsService
     }
 
     /// <summary>Records the outcome of an issuance attempt. Any non-null param overwrites; null leaves that field alone.</summary>
-    public async Task UpdateStatusAsync(string? accountKeyPem, DateTimeOffset? issuedAt, DateTimeOffset? notAfter, string? error,
-        CancellationToken ct = default)
+    public async Task UpdateStatusAsync(string? accountKeyPem = null, DateTimeOffset? certIssuedAtUtc = null,
+        DateTimeOffset? certNotAfterUtc = null, string? lastError = null, CancellationToken ct = default)
     {
         using var scope = scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
@@ -106,11 +106,11 @@ public sealed class AcmeSettingsService
         if (row is null) return;
         if (accountKeyPem is not null)
             row.AccountKeyProtected = Protect(Encoding.UTF8.GetBytes(accountKeyPem));
-        if (issuedAt is not null) row.LastIssuedAtUtc = issuedAt;
-        if (notAfter is not null) row.CertNotAfterUtc = notAfter;
+        if (certIssuedAtUtc is not null) row.LastIssuedAtUtc = certIssuedAtUtc;
+        if (certNotAfterUtc is not null) row.CertNotAfterUtc = certNotAfterUtc;
         // Unlike the other fields, error always overwrites, so a successful attempt passing null
         // clears the previous LastError.
-        row.LastError = error;
+        row.LastError = lastError;
         await db.SaveChangesAsync(ct);
     }
 

@@ -141,4 +141,32 @@ public sealed class AzureDnsProvider : IDnsChallengeProvider
         }
         log.LogInformation("Azure DNS: upserted TXT {Name}", recordFqdn);
     }
+    public async Task DeleteTxtAsync(string recordFqdn, string value, CancellationToken ct)
+    {
+        var records = Records();
+        var rel = Relative(recordFqdn);
+
+        DnsTxtRecordResource existing;
+        try { existing = (await records.GetAsync(rel, ct)).Value; }
+        // Nothing to remove, so a repeated delete returns quietly.
+        catch (RequestFailedException nf) when (nf.Status == 404) { return; }
+
+        // Only this value goes; other values sharing the name (a name and its wildcard) stay.
+        var data = existing.Data;
+        foreach (var r in data.DnsTxtRecords.Where(r => r.Values.Contains(value)).ToList())
+            data.DnsTxtRecords.Remove(r);
+
+        try
+        {
+            if (data.DnsTxtRecords.Count == 0)
+                await existing.DeleteAsync(WaitUntil.Completed, null, ct);
+            else
+                await records.CreateOrUpdateAsync(WaitUntil.Completed, rel, data, default, null, ct);
+        }
+        catch (RequestFailedException ex)
+        {
+            throw new InvalidOperationException(DescribeAzureFailure(ex, "delete TXT " + recordFqdn), ex);
+        }
+        log.LogInformation("Azure DNS: deleted TXT {Name}", recordFqdn);
+    }
 }

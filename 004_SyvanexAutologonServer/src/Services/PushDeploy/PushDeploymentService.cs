@@ -251,12 +251,12 @@ public sealed class PushDeploymentService
         var sameVersion = IsSameVersion(pre.InstalledAgentVersion, packageVersion);
         // Passing null enrolment arguments means the existing enrolment is kept; sameVersion tells
         // the installer the package matches what is already there.
-        var result = await _installer.InstallAsync(host, username, password, msi, msiName, enrollFileName: null, enrollXml: null, ct, sameVersion);
+        var result = await _installer.InstallAsync(host, username, password, msi, msiName, enrollXmlName: null, enrollXml: null, ct, sameVersion);
         if (result.Outcome == MsiOutcome.Retryable)
         {
             _log.LogInformation("{Host}: {Detail} - retrying once", host, result.Detail);
             await Task.Delay(TimeSpan.FromSeconds(30), ct);
-            result = await _installer.InstallAsync(host, username, password, msi, msiName, enrollFileName: null, enrollXml: null, ct, sameVersion);
+            result = await _installer.InstallAsync(host, username, password, msi, msiName, enrollXmlName: null, enrollXml: null, ct, sameVersion);
         }
 
         if (!result.Ok)

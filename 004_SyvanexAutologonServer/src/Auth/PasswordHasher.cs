@@ -1,0 +1,27 @@
+using Microsoft.AspNetCore.Identity;
+
+namespace Syvanex.Autologon.Server.Auth;
+
+/// <summary>
+/// Hashes local console passwords with ASP.NET Core Identity's password hasher (PBKDF2 with a
+/// random salt, self-describing format).
+/// </summary>
+public static class PasswordHasher
+{
+    private static readonly PasswordHasher<object> Hasher = new();
+
+    public static string Hash(string password) => Hasher.HashPassword(null!, password);
+
+    /// <summary>False for a wrong password or a hash that is not in the hasher's format.</summary>
+    public static bool Verify(string password, string hash)
+    {
+        try
+        {
+            return Hasher.VerifyHashedPassword(null!, hash, password) != PasswordVerificationResult.Failed;
+        }
+        catch (FormatException)
+        {
+            return false;
+        }
+    }
+}
