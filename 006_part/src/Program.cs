@@ -66,7 +66,6 @@ internal class Program
             PrintResponse(args[0], response);
             return 0;
         }
-        // The 10-second token ends a connect to a stopped service with OperationCanceledException.
         catch (Exception ex) when (ex is TimeoutException or OperationCanceledException)
         {
             Console.Error.WriteLine("Error: timed out connecting to SyvanexAutologonAgent service.");

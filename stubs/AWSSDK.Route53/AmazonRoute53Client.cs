@@ -85,8 +85,8 @@ public sealed class AmazonRoute53Client : IDisposable
                         c.ResourceRecordSet.TTL is { } ttl ? new XElement(Ns + "TTL", ttl) : null,
                         new XElement(Ns + "ResourceRecords", c.ResourceRecordSet.ResourceRecords.Select(r =>
                             new XElement(Ns + "ResourceRecord", new XElement(Ns + "Value", r.Value)))))))))));
-        var doc = await SendAsync(HttpMethod.Post, $"hostedzone/{ZoneId(request.HostedZoneId)}/rrset/", null, body, cancellationToken);
-        return new ChangeResourceRecordSetsResponse { Status = (string?)doc.Root!.Element(Ns + "ChangeInfo")?.Element(Ns + "Status") };
+        await SendAsync(HttpMethod.Post, $"hostedzone/{ZoneId(request.HostedZoneId)}/rrset/", null, body, cancellationToken);
+        return new ChangeResourceRecordSetsResponse();
     }
 
     public void Dispose() => http.Dispose();

@@ -76,8 +76,6 @@ public sealed class ChangeResourceRecordSetsRequest
 
 public sealed class ChangeResourceRecordSetsResponse
 {
-    /// <summary>The ChangeInfo status ("PENDING" or "INSYNC").</summary>
-    public string? Status { get; set; }
 }
 
 /// <summary>Route 53's NoSuchHostedZone error.</summary>

@@ -17,7 +17,6 @@ namespace Certes;
 /// <summary>An ACME session for one account key against one directory.</summary>
 public interface IAcmeContext
 {
-    Uri DirectoryUri { get; }
     IKey AccountKey { get; }
     /// <summary>Looks up the existing account of <see cref="AccountKey"/> (newAccount with onlyReturnExisting).</summary>
     Task<IAccountContext> Account();
@@ -46,14 +45,14 @@ public sealed class AcmeContext : IAcmeContext
         http = Clients.GetOrAdd(Environment.GetEnvironmentVariable("ACME_CA_CERT") ?? "", CreateClient);
     }
 
-    public Uri DirectoryUri { get; }
+    private Uri DirectoryUri { get; }
     public IKey AccountKey { get; }
 
     public async Task<IAccountContext> Account()
     {
         var (resp, _) = await PostAsync(await DirectoryUrl("newAccount"), new { onlyReturnExisting = true }, useJwk: true);
-        accountLocation = resp.Headers.Location ?? throw new AcmeRequestException("The ACME server returned no account URL.", null);
-        return new AccountContext(accountLocation);
+        accountLocation = resp.Headers.Location ?? throw new AcmeRequestException("The ACME server returned no account URL.");
+        return new AccountContext();
     }
 
     public async Task<IAccountContext> NewAccount(string email, bool termsOfServiceAgreed = false)
@@ -64,15 +63,15 @@ public sealed class AcmeContext : IAcmeContext
             termsOfServiceAgreed,
         };
         var (resp, _) = await PostAsync(await DirectoryUrl("newAccount"), payload, useJwk: true);
-        accountLocation = resp.Headers.Location ?? throw new AcmeRequestException("The ACME server returned no account URL.", null);
-        return new AccountContext(accountLocation);
+        accountLocation = resp.Headers.Location ?? throw new AcmeRequestException("The ACME server returned no account URL.");
+        return new AccountContext();
     }
 
     public async Task<IOrderContext> NewOrder(IList<string> identifiers)
     {
         var payload = new { identifiers = identifiers.Select(v => new Identifier { Type = "dns", Value = v }).ToArray() };
         var (resp, _) = await PostAsync(await DirectoryUrl("newOrder"), payload);
-        var location = resp.Headers.Location ?? throw new AcmeRequestException("The ACME server returned no order URL.", null);
+        var location = resp.Headers.Location ?? throw new AcmeRequestException("The ACME server returned no order URL.");
         return new OrderContext(this, location);
     }
 
@@ -86,7 +85,7 @@ public sealed class AcmeContext : IAcmeContext
         }
         return directory.Value.TryGetProperty(name, out var url) && url.GetString() is { } s
             ? new Uri(s)
-            : throw new AcmeRequestException($"The ACME directory has no '{name}' URL.", null);
+            : throw new AcmeRequestException($"The ACME directory has no '{name}' URL.");
     }
 
     private async Task<string> NextNonce()
@@ -97,7 +96,7 @@ public sealed class AcmeContext : IAcmeContext
             using var resp = await http.SendAsync(req);
             KeepNonce(resp);
         }
-        var next = nonce ?? throw new AcmeRequestException("The ACME server returned no Replay-Nonce.", null);
+        var next = nonce ?? throw new AcmeRequestException("The ACME server returned no Replay-Nonce.");
         nonce = null;
         return next;
     }
@@ -134,7 +133,7 @@ public sealed class AcmeContext : IAcmeContext
             var error = ParseProblem(text);
             resp.Dispose();
             if (error?.Type == "urn:ietf:params:acme:error:badNonce" && attempt < BadNonceRetries) continue;
-            throw new AcmeRequestException(Describe(resp.StatusCode, error, text), error);
+            throw new AcmeRequestException(Describe(resp.StatusCode, error, text));
         }
     }
 
@@ -142,7 +141,7 @@ public sealed class AcmeContext : IAcmeContext
     {
         var (resp, body) = await PostAsync(url, null);
         resp.Dispose();
-        return JsonSerializer.Deserialize<T>(body) ?? throw new AcmeRequestException($"Empty answer from {url}.", null);
+        return JsonSerializer.Deserialize<T>(body) ?? throw new AcmeRequestException($"Empty answer from {url}.");
     }
 
     private static async Task EnsureSuccess(HttpResponseMessage resp)
@@ -150,7 +149,7 @@ public sealed class AcmeContext : IAcmeContext
         if (resp.IsSuccessStatusCode) return;
         var text = await resp.Content.ReadAsStringAsync();
         var error = ParseProblem(text);
-        throw new AcmeRequestException(Describe(resp.StatusCode, error, text), error);
+        throw new AcmeRequestException(Describe(resp.StatusCode, error, text));
     }
 
     private static AcmeError? ParseProblem(string text)
@@ -187,5 +186,5 @@ public sealed class AcmeContext : IAcmeContext
         return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(60) };
     }
 
-    private sealed record AccountContext(Uri Location) : IAccountContext;
+    private sealed class AccountContext : IAccountContext;
 }

@@ -5,10 +5,7 @@ using Certes.Acme.Resource;
 namespace Certes.Acme;
 
 /// <summary>The account created or looked up through newAccount (RFC 8555 §7.3).</summary>
-public interface IAccountContext
-{
-    Uri Location { get; }
-}
+public interface IAccountContext;
 
 /// <summary>An order URL (RFC 8555 §7.4).</summary>
 public interface IOrderContext
@@ -51,10 +48,7 @@ public sealed class CertificateChain
 }
 
 /// <summary>An error answer (RFC 7807 problem) from the ACME server.</summary>
-public sealed class AcmeRequestException(string message, AcmeError? error) : Exception(message)
-{
-    public AcmeError? Error { get; } = error;
-}
+public sealed class AcmeRequestException(string message) : Exception(message);
 
 /// <summary>The Let's Encrypt directory URLs.</summary>
 public static class WellKnownServers

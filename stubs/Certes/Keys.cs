@@ -21,10 +21,7 @@ public interface IEncodable
 }
 
 /// <summary>A private key that signs JWS requests and CSRs.</summary>
-public interface IKey : IEncodable
-{
-    KeyAlgorithm Algorithm { get; }
-}
+public interface IKey : IEncodable;
 
 /// <summary>Makes and imports keys.</summary>
 public static class KeyFactory

@@ -1,8 +1,7 @@
 // Stand-in for an OpenID Connect identity provider (Okta, Microsoft Entra ID, Google, ADFS, generic OIDC): its
 // HTTPS certificate. Real providers serve a publicly trusted certificate; here a CA made at start issues the
 // loopback certificate, and the CA is written out (Oidc:CaCertOut) so the console server can be told to trust
-// it (on Linux: SSL_CERT_FILE pointing at a bundle holding it). Oidc:TlsCert + Oidc:TlsKey serve a given PEM
-// certificate and key instead.
+// it (on Linux: SSL_CERT_FILE pointing at a bundle holding it).
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -13,9 +12,6 @@ public static class TlsMaterial
 {
     public static X509Certificate2 Load(IConfiguration cfg)
     {
-        if (cfg["Oidc:TlsCert"] is { Length: > 0 } certPath)
-            return Exportable(X509Certificate2.CreateFromPemFile(certPath, cfg["Oidc:TlsKey"]));
-
         var now = DateTimeOffset.UtcNow;
         using var caKey = RSA.Create(2048);
         var caReq = new CertificateRequest("CN=OIDC provider stand-in CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);

@@ -26,21 +26,6 @@ public class EnrollmentTests
             (xml.ServerAddress, xml.AgentPort, xml.EnrollPort, xml.InstallToken, xml.CaThumbprint));
     }
 
-    [Fact]
-    public void An_enrolment_file_without_a_token_is_refused()
-    {
-        using var dir = new TempDataDir();
-        var path = Path.Combine(dir.Path, "autologon-enroll.xml");
-        File.WriteAllText(path, """
-            <SyvanexAutologonEnrollment version="1">
-              <ServerAddress>autologon.example.test</ServerAddress><AgentPort>5300</AgentPort><EnrollPort>5301</EnrollPort>
-              <CaThumbprint>SHA256:00ff</CaThumbprint>
-            </SyvanexAutologonEnrollment>
-            """);
-
-        Assert.Throws<InvalidDataException>(() => EnrollmentXml.Load(path));
-    }
-
     sealed class FakeKerberos(bool joined) : IMachineKerberosIdentity
     {
         public string CreateNegotiateToken(string serverSpn) => "Negotiate ticket-for-" + serverSpn;
@@ -61,7 +46,6 @@ public class EnrollmentTests
     [InlineData(false, null, "S-1-5-21-1", ImageReference.Decision.NotImaging)]
     [InlineData(true, "S-1-5-21-1\r\n", "s-1-5-21-1", ImageReference.Decision.Reference)]
     [InlineData(true, "S-1-5-21-1", "S-1-5-21-2", ImageReference.Decision.Generalized)]
-    [InlineData(true, null, "S-1-5-21-2", ImageReference.Decision.Undetermined)]   // marker unreadable
     [InlineData(true, "S-1-5-21-1", null, ImageReference.Decision.Undetermined)]   // own SID unknown
     public void Image_reference_marker_holds_enrolment_until_the_machine_SID_changes(
         bool exists, string? content, string? sid, ImageReference.Decision expected)

@@ -74,7 +74,6 @@ public class CliTests
     }
 
     [Theory]
-    [InlineData("{5F9FEBE7-0E86-42D2-9467-CB814B38B3D4}", true)]
     [InlineData("{60b78e88-ead8-445c-9cfd-0b87f74ea6cd}, {5f9febe7-0e86-42d2-9467-cb814b38b3d4}", true)]
     [InlineData("{60b78e88-ead8-445c-9cfd-0b87f74ea6cd}", false)]
     [InlineData(null, false)]

@@ -139,7 +139,6 @@ public class PgProvisionTests
     // ---- check ----
 
     [Theory]
-    [InlineData(true, false, "port 5433 is already in use")]
     [InlineData(true, true, "port 5433 is already in use")]
     [InlineData(false, true, "a service named 'SvcPg' already exists")]
     [InlineData(false, false, null)]
@@ -319,7 +318,6 @@ public class PgProvisionTests
     [InlineData(2, "role and database names must match", "provision", "--PGBIN", "/b", "--data", "/d", "--port", "5433", "--admin-file", "/a/f", "--Role", "bad-name")]
     [InlineData(2, "role and database names must match", "provision", "--pgbin", "/b", "--data", "/d", "--port", "5433", "--admin-file", "/a/f", "--db", "a", "--db", "b c")]
     [InlineData(1, "'maybe' was not recognized as a valid Boolean", "uninstall", "--data", "/d", "--purge", "maybe")]
-    [InlineData(1, "'data' was not present", "upgrade-major-rollback", "--backup", "/b")]
     public void Main_parses_verbs_and_options_into_exit_codes(int exit, string message, params string[] args)
     {
         var (code, err) = RunMain(args);

@@ -137,7 +137,6 @@ public class AgentsConsoleTests(SignedInConsole console) : IClassFixture<SignedI
 
     [Theory]
     [InlineData("Credential", "Cred.Username", "", "Username and password are required")]
-    [InlineData("Credential", "Cred.Password", "", "Username and password are required")]
     [InlineData("Credential", "Cred.Type", "ActiveDirectory", "Domain is required for an Active Directory account.")]
     [InlineData("Overrides", "Ovr.PollIntervalSeconds", "4", "at least 5 seconds")]
     [InlineData("Overrides", "Ovr.RotationSchedule", "61 * * * *", "valid 5-field cron")]

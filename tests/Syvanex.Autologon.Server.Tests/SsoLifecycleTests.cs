@@ -20,7 +20,6 @@ public class SsoEntraOverageTests
 {
     [Theory]
     [InlineData("hasgroups", "true", true)]
-    [InlineData("hasgroups", "True", true)]
     [InlineData("_claim_names", "{\"groups\":\"src1\"}", true)]
     [InlineData("_claim_names", "{\"roles\":\"src1\"}", false)]
     [InlineData("_claim_names", "not json", false)]

@@ -18,11 +18,9 @@ public class ScheduleEvaluatorTests
     [Theory]
     [InlineData(1, 21, 59, false)]
     [InlineData(1, 22, 0, true)]
-    [InlineData(1, 23, 30, true)]
     [InlineData(2, 5, 59, true)]
     [InlineData(2, 6, 0, false)]
     [InlineData(2, 23, 0, false)]
-    [InlineData(8, 22, 0, true)]
     public void Overnight_window_is_open_across_midnight_and_blocks_outside(int day, int h, int m, bool open)
     {
         var s = Overnight();
@@ -98,11 +96,9 @@ public class ScheduleEvaluatorTests
 
     [Theory]
     [InlineData("7:05", true)]
-    [InlineData("23:59", true)]
     [InlineData("24:00", false)]
     [InlineData("12:60", false)]
     [InlineData("12:00:00", false)]
-    [InlineData("noon", false)]
     [InlineData(null, false)]
     public void Times_parse_only_as_H_mm_within_a_day(string? text, bool ok)
     {

@@ -12,16 +12,6 @@ public static class PasswordHasher
 
     public static string Hash(string password) => Hasher.HashPassword(null!, password);
 
-    /// <summary>False for a wrong password or a hash that is not in the hasher's format.</summary>
     public static bool Verify(string password, string hash)
-    {
-        try
-        {
-            return Hasher.VerifyHashedPassword(null!, hash, password) != PasswordVerificationResult.Failed;
-        }
-        catch (FormatException)
-        {
-            return false;
-        }
-    }
+        => Hasher.VerifyHashedPassword(null!, hash, password) != PasswordVerificationResult.Failed;
 }

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using Syvanex.Autologon.Server.Services;
 
 namespace Syvanex.Autologon.Server.Endpoints;
@@ -16,9 +14,7 @@ public sealed class AdminTokenFilter(AdminTokenService tokens) : IEndpointFilter
     {
         var expected = tokens.Current;
         var presented = context.HttpContext.Request.Headers[HeaderName].ToString();
-        // Fixed-time comparison so the response time does not reveal how much of the token matched.
-        if (expected is null || presented.Length == 0 ||
-            !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(presented), Encoding.UTF8.GetBytes(expected)))
+        if (expected is null || presented != expected)
             return Results.Unauthorized();
         return await next(context);
     }

@@ -39,7 +39,7 @@ public static class PollEndpoint
 
         // Runs before the clone check and the withhold decision, so results for commands already
         // Delivered are still recorded even when this poll ends up withholding.
-        await ProcessCommandResultsAsync(agent, request.CommandResults, db, configService, log, ct);
+        await ProcessCommandResultsAsync(agent, request.CommandResults ?? [], db, configService, log, ct);
 
         // Captured before being overwritten below, because the check-in log policy compares the
         // old last-seen time and config version against this poll.

@@ -10,9 +10,9 @@ namespace Syvanex.Autologon.Server.Services;
 /// The branding settings as an immutable snapshot. <see cref="LogoHash"/> is the lower-case hex
 /// SHA-256 of the logo, sent to agents with every poll; null when no logo is set.
 /// </summary>
-public sealed record BrandingSnapshot(string? LogoHash, DateTimeOffset? UpdatedAt, string? UpdatedBy)
+public sealed record BrandingSnapshot(string? LogoHash)
 {
-    public static readonly BrandingSnapshot Default = new(null, null, null);
+    public static readonly BrandingSnapshot Default = new(LogoHash: null);
 }
 
 /// <summary>
@@ -48,7 +48,7 @@ public sealed class BrandingService
         var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
         var row = await db.BrandingSettings.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == BrandingSettings.SingletonId, ct);
-        _snapshot = row is null ? BrandingSnapshot.Default : new(row.LogoHash, row.UpdatedAt, row.UpdatedBy);
+        _snapshot = row is null ? BrandingSnapshot.Default : new(row.LogoHash);
     }
 
     /// <summary>The stored logo, or null when none is set or the file is missing.</summary>

@@ -31,9 +31,7 @@ public sealed class EnrollmentXml
     /// <summary>Reads and parses the file; a missing file or element throws.</summary>
     public static EnrollmentXml Load(string path)
     {
-        var root = XDocument.Load(path).Root;
-        if (root is null || root.Name.LocalName != "SyvanexAutologonEnrollment")
-            throw new InvalidDataException($"'{path}' is not an enrollment file");
+        var root = XDocument.Load(path).Root!;
 
         string Element(string name) => root.Element(name)?.Value.Trim()
             ?? throw new InvalidDataException($"'{path}' has no <{name}>");

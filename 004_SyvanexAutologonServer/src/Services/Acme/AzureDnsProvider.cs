@@ -141,6 +141,7 @@ public sealed class AzureDnsProvider : IDnsChallengeProvider
         }
         log.LogInformation("Azure DNS: upserted TXT {Name}", recordFqdn);
     }
+
     public async Task DeleteTxtAsync(string recordFqdn, string value, CancellationToken ct)
     {
         var records = Records();
