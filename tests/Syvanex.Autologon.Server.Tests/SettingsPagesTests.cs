@@ -220,6 +220,9 @@ public class SettingsPagesTests(ServerFixture server) : IClassFixture<ServerFixt
         await s.PostAsync("/Settings/Users?handler=Create", [.. create, ("New.Password", "short")]);
         await s.GetAsync("/Settings/Users");
         Assert.Contains("Password must be at least 10 characters.", s.Alerts);
+        await s.PostAsync("/Settings/Users?handler=Create", [("New.Username", ""), .. create[1..], ("New.Password", "Alice-Temp-Pass-1")]);
+        await s.GetAsync("/Settings/Users");
+        Assert.Contains("Username (UPN) is required.", s.Alerts);
         await s.PostAsync("/Settings/Users?handler=Create", [.. create, ("New.Password", "Alice-Temp-Pass-1")]);
         await s.GetAsync("/Settings/Users");
         Assert.Contains("Local user 'alice' created", s.Alerts);

@@ -55,6 +55,19 @@ public class SsoTests(SsoFixture fx) : IClassFixture<SsoFixture>
     }
 
     [Fact]
+    public async Task UnverifiedEmailDoesNotSignInAsItsExistingUser_VerifiedEmailLinks()
+    {
+        const string jan = "email=jan@example.test&groups=console-users";
+        const string janRowSubject = "SELECT \"Subject\" FROM \"AdminUsers\" WHERE \"Upn\" = 'jan@example.test'";
+        Assert.Equal("/", await fx.SignInAsync("sub=sub-jan&" + jan));
+
+        Assert.Equal("/", await fx.SignInAsync("sub=sub-jan-other&email_verified=false&" + jan));
+        Assert.Equal("sub-jan", await fx.Server.ScalarAsync<string>(janRowSubject));
+        Assert.Equal("/", await fx.SignInAsync("sub=sub-jan-new&email_verified=true&" + jan));
+        Assert.Equal("sub-jan-new", await fx.Server.ScalarAsync<string>(janRowSubject));
+    }
+
+    [Fact]
     public async Task DisabledUserIsRefused()
     {
         Assert.Equal("/", await fx.SignInAsync("sub=sub-eve&email=eve@example.test&groups=console-users"));
@@ -66,7 +79,7 @@ public class SsoTests(SsoFixture fx) : IClassFixture<SsoFixture>
     [Fact]
     public async Task ProviderRequiringMfa_AdmitsOnlyMultiFactorAmrOrAcr()
     {
-        const string user = "sub=sub-hal&email=hal@example.test&groups=console-users";
+        const string user = "sub=sub-hal&email=hal@example.test&preferred_username=hal@example.test&groups=console-users";
         await fx.SaveProviderAsync(requireMfa: true, acrValues: "urn:example:loa:high");
         try
         {

@@ -191,8 +191,7 @@ public sealed class ConfigureOidcOptions : IConfigureNamedOptions<OpenIdConnectO
         var upn = principal.FindFirstValue(snapshot.UpnClaim)
             ?? principal.FindFirstValue("upn")
             ?? principal.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/upn")
-            ?? principal.FindFirstValue("preferred_username")
-            ?? email;
+            ?? principal.FindFirstValue("preferred_username") ?? "";
         // Roles under the ws/2008 role namespace count as groups too.
         var groups = principal.FindAll(snapshot.GroupsClaim)
             .Concat(principal.FindAll("groups"))

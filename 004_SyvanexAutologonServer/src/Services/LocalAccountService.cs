@@ -67,7 +67,7 @@ public sealed class LocalAccountService
         return null;
     }
 
-    private static string NormUpn(string s) => s.Trim().ToLowerInvariant();
+    private static string NormUpn(string? s) => (s ?? "").Trim().ToLowerInvariant();
 
     /// <summary>Returns the singleton security settings row, or a default if none seeded yet.</summary>
     private async Task<SecuritySettings> GetPasswordPolicyAsync(CancellationToken ct) =>
