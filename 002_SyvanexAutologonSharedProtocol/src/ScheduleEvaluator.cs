@@ -140,11 +140,15 @@ public static class ScheduleEvaluator
     {
         if (schedule is null || !schedule.Enabled) return null;
 
-        var to = fromLocal.AddDays(horizonDays);
+        var end = fromLocal.AddDays(horizonDays);
         // Because Firings takes (from, to], a firing exactly at fromLocal is excluded, so the >=
         // check only ever passes firings that lie after it.
-        foreach (var firing in Firings(schedule, fromLocal, to))
-            if (firing.WhenLocal >= fromLocal) return firing;
+        for (var start = fromLocal; start < end; start = start.AddDays(MaxLookbackDays))
+        {
+            var to = start.AddDays(MaxLookbackDays) < end ? start.AddDays(MaxLookbackDays) : end;
+            foreach (var firing in Firings(schedule, start, to))
+                if (firing.WhenLocal >= fromLocal) return firing;
+        }
 
         return null;
     }
