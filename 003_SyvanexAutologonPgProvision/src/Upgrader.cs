@@ -52,12 +52,14 @@ public sealed class Upgrader
         {
             Console.WriteLine($"pg-provision: service stop reported exit {stop.ExitCode} (tolerated - service may already be stopped): {stop.Output}");
         }
+        WaitForServiceStopped(o.ServiceName);
         var start = _runner.Run("sc.exe", new[] { "start", o.ServiceName });
         if (start.ExitCode != 0)
         {
             Console.Error.WriteLine($"pg-provision: service start failed: {start.Output}");
             return 1;
         }
+        WaitForServiceRunning(o.ServiceName);
         // The passwordless SSPI login must still come from the rebuilt binaries themselves, and loopback
         // only, against the data directory's own port (REQ-7.1.4).
         var verify = ClusterVerification.PsqlAsRole(_runner, o.PgBin, ReadPort(o.DataDir), o.Role, VerifyDb);
@@ -621,6 +623,29 @@ public sealed class Upgrader
                 || output.Contains("FAILED", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
+            }
+            Thread.Sleep(1000);
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Waits for SCM to report the service RUNNING; pg_ctl runservice reports that only once the server
+    /// accepts connections.
+    /// </summary>
+    private bool WaitForServiceRunning(string service)
+    {
+        for (int wait = 0; wait < 60; wait++)
+        {
+            var output = _runner.Run("sc.exe", new[] { "query", service }).Output ?? "";
+            if (output.Contains("RUNNING", StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+            if (output.Contains("STOPPED", StringComparison.OrdinalIgnoreCase)
+                || output.Contains("FAILED", StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
             }
             Thread.Sleep(1000);
         }

@@ -172,8 +172,8 @@ public class PgProvisionTests
         Assert.Equal(exit, Upgrader(withLock: false).UpgradeMinor(new MinorUpgradeOptions("/pg15", Data, "autologon", Svc)));
 
         if (exit == 2) Assert.Empty(runner.Calls);
-        else if (start != 0) Assert.Equal(["sc.exe stop SvcPg", "sc.exe start SvcPg"], runner.Calls);
-        else Assert.Equal(["sc.exe stop SvcPg", "sc.exe start SvcPg",
+        else if (start != 0) Assert.Equal(["sc.exe stop SvcPg", "sc.exe query SvcPg", "sc.exe start SvcPg"], runner.Calls);
+        else Assert.Equal(["sc.exe stop SvcPg", "sc.exe query SvcPg", "sc.exe start SvcPg", "sc.exe query SvcPg",
             "/pg15/psql.exe -w -X -A -t -h localhost -p 5433 -U autologon -d postgres -c SELECT 1"], runner.Calls);
     }
 
