@@ -68,6 +68,23 @@ public class SsoTests(SsoFixture fx) : IClassFixture<SsoFixture>
     }
 
     [Fact]
+    public async Task SameSubjectFromAnotherProviderIsNotItsUser()
+    {
+        const string kimRow = "SELECT \"Role\" FROM \"AdminUsers\" WHERE \"Subject\" = 'sub-kim' AND \"ProviderId\" = '00000000-0000-0000-0000-00000000000b'";
+        Assert.Equal("/", await fx.SignInAsync("sub=sub-kim&email=kim@example.test&groups=console-admins"));
+        // As if kim had been provisioned through another configured provider.
+        await fx.Server.ExecuteSqlAsync("UPDATE \"AdminUsers\" SET \"ProviderId\" = '00000000-0000-0000-0000-00000000000b' WHERE \"Subject\" = 'sub-kim'");
+
+        await fx.SaveProviderAsync(defaultRole: "Users");
+        try
+        {
+            Assert.NotEqual("/", await fx.SignInAsync("sub=sub-kim&email=kit@example.test&email_verified=false"));
+            Assert.Equal(1, await fx.Server.ScalarAsync<int>(kimRow));
+        }
+        finally { await fx.SaveProviderAsync(); }
+    }
+
+    [Fact]
     public async Task DisabledUserIsRefused()
     {
         Assert.Equal("/", await fx.SignInAsync("sub=sub-eve&email=eve@example.test&groups=console-users"));

@@ -46,7 +46,7 @@ public class AdminUserProvisioner
         AdminUser? user = null;
         if (upnKey != null)
             user = await _db.AdminUsers.FirstOrDefaultAsync(u => u.Upn == upnKey, ct);
-        user ??= await _db.AdminUsers.FirstOrDefaultAsync(u => u.Subject == subject, ct);
+        user ??= await _db.AdminUsers.FirstOrDefaultAsync(u => u.Subject == subject && (u.ProviderId == providerId || u.ProviderId == null), ct);
 
         var resolvedRole = await ResolveRoleAsync(email, groups, providerId, user, emailVerified, ct);
 
