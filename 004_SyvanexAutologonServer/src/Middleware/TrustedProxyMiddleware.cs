@@ -3,7 +3,7 @@ using Syvanex.Autologon.Server.Services;
 namespace Syvanex.Autologon.Server.Middleware;
 
 /// <summary>
-/// Rewrites <c>Connection.RemoteIpAddress</c> from the left-most <c>X-Forwarded-For</c> entry,
+/// Rewrites <c>Connection.RemoteIpAddress</c> from the right-most <c>X-Forwarded-For</c> entry,
 /// but only when the direct peer is on the <see cref="TrustedProxyPolicy"/> allow-list.
 /// </summary>
 public sealed class TrustedProxyMiddleware
@@ -25,7 +25,7 @@ public sealed class TrustedProxyMiddleware
         {
             var forwarded = context.Request.Headers["X-Forwarded-For"].ToString();
             if (!string.IsNullOrWhiteSpace(forwarded)
-                && System.Net.IPAddress.TryParse(forwarded.Split(',')[0].Trim(), out var client))
+                && System.Net.IPAddress.TryParse(forwarded.Split(',')[^1].Trim(), out var client))
             {
                 context.Connection.RemoteIpAddress = client;
             }
