@@ -267,6 +267,10 @@ public class ServerModel : PageModel
         var fqdn = (Fqdn ?? _serverSettings.Snapshot.Fqdn ?? "").Trim();
         if (fqdn.Length == 0)
             return Fail("Set the Server FQDN above before saving ACME settings — that's the domain the certificate is issued for.");
+        if (!IsPlausibleHostname(fqdn))
+            return Fail("Enter a valid hostname (e.g. console.example.com) for the Server FQDN.");
+        if (_serverSettings.Snapshot.PinToHostname && fqdn.StartsWith("*."))
+            return Fail("Hostname pinning needs a specific hostname, not a wildcard like *.example.com.");
         // Wildcard names can only be validated over DNS-01.
         if (Acme_.ChallengeType == AcmeChallengeType.Http01 && fqdn.StartsWith("*.", StringComparison.Ordinal))
             return Fail("HTTP-01 can't issue a wildcard certificate — switch to DNS-01, or change the Server FQDN above.");
