@@ -195,6 +195,7 @@ public static class DeploymentDiagnostics
                 && !reason.StartsWith("Installation completed", StringComparison.OrdinalIgnoreCase)
                 && !reason.StartsWith("Installation success", StringComparison.OrdinalIgnoreCase)
                 && !reason.StartsWith("Installation operation completed", StringComparison.OrdinalIgnoreCase)
+                && !reason.StartsWith("Installation operation failed", StringComparison.OrdinalIgnoreCase)
                 && !reason.StartsWith("Configuration completed", StringComparison.OrdinalIgnoreCase))
             {
                 // The first match that is not a summary is returned, so an earlier real error
