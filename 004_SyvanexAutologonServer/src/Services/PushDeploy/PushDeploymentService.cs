@@ -152,7 +152,7 @@ public sealed class PushDeploymentService
                 _log.LogError(ex, "Push deployment target {TargetId} threw", targetId);
                 // One computer throwing is recorded against that row alone, and the loop moves on
                 // to the next target.
-                await SetStateAsync(targetId, PushDeploymentState.Failed, Describe(ex), ct);
+                await SetStateAsync(targetId, PushDeploymentState.Failed, Describe(ex), CancellationToken.None);
             }
         }
 
@@ -161,15 +161,15 @@ public sealed class PushDeploymentService
         using (var scope = _scopeFactory.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
-            var job = await db.PushDeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId, ct);
+            var job = await db.PushDeploymentJobs.FirstOrDefaultAsync(j => j.Id == jobId, CancellationToken.None);
             if (job != null)
             {
                 job.FinishedAt = DateTimeOffset.UtcNow;
                 // No shared secret may outlive the deployment - whatever happened above, the scoped token
                 // is dead from this moment. A machine that had already finished is unaffected.
-                var token = await db.EnrollmentTokens.FirstOrDefaultAsync(t => t.Id == job.EnrollmentTokenId, ct);
+                var token = await db.EnrollmentTokens.FirstOrDefaultAsync(t => t.Id == job.EnrollmentTokenId, CancellationToken.None);
                 if (token != null) token.IsRevoked = true;
-                await db.SaveChangesAsync(ct);
+                await db.SaveChangesAsync(CancellationToken.None);
             }
         }
         _log.LogInformation("Push deployment {JobId} finished; scoped token revoked", jobId);
