@@ -231,12 +231,11 @@ public sealed class SessionMonitor
         {
             var sid = kv.Key;
             var current = kv.Value;
-            // An unseen session reads as the enum default, so a new session in a non-default state
-            // counts as a transition. The first scan after start therefore treats the existing
-            // sessions as new.
-            _previousStates.TryGetValue(sid, out var prev);
+            // An unseen session always counts as a transition, whatever its state. The first scan
+            // after start therefore treats the existing sessions as new.
+            var seen = _previousStates.TryGetValue(sid, out var prev);
 
-            if (prev != current)
+            if (!seen || prev != current)
             {
                 _log.LogDebug("Session {Id} transitioned {Prev} → {New}", sid, prev, current);
 
