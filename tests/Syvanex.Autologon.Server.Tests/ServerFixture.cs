@@ -279,14 +279,10 @@ public sealed class ServerFixture : IAsyncLifetime, IAsyncDisposable
         catch (SocketException) { return false; }
     }
 
-    private static int[] FreePorts(int count)
-    {
-        var listeners = Enumerable.Range(0, count).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
-        listeners.ForEach(l => l.Start());
-        var ports = listeners.Select(l => ((IPEndPoint)l.LocalEndpoint).Port).ToArray();
-        listeners.ForEach(l => l.Stop());
-        return ports;
-    }
+    /// <summary>Free ports below the ephemeral range (32768 and up on Linux), so an outgoing connection of another
+    /// test cannot take one between this check and the server's bind.</summary>
+    private static int[] FreePorts(int count) =>
+        Enumerable.Repeat(0, int.MaxValue).Select(_ => Random.Shared.Next(20000, 32768)).Where(PortIsFree).Distinct().Take(count).ToArray();
 
     /// <summary>004_SyvanexAutologonServer/src/bin/&lt;Configuration&gt;/net10.0, found from this test assembly's
     /// bin/&lt;Configuration&gt;/net10.0 by walking up to the repository root.</summary>
