@@ -284,7 +284,7 @@ public sealed class ServerFixture : IAsyncLifetime, IAsyncDisposable
     private static int[] FreePorts(int count) =>
         Enumerable.Repeat(0, int.MaxValue).Select(_ => Random.Shared.Next(20000, 32768)).Where(PortIsFree).Distinct().Take(count).ToArray();
 
-    /// <summary>004_SyvanexAutologonServer/src/bin/&lt;Configuration&gt;/net10.0, found from this test assembly's
+    /// <summary>src/Syvanex.Autologon.Server/bin/&lt;Configuration&gt;/net10.0, found from this test assembly's
     /// bin/&lt;Configuration&gt;/net10.0 by walking up to the repository root.</summary>
     private static string FindServerDirectory()
     {
@@ -294,9 +294,9 @@ public sealed class ServerFixture : IAsyncLifetime, IAsyncDisposable
         for (var dir = testBin; dir is not null; dir = dir.Parent)
         {
             if (!File.Exists(Path.Combine(dir.FullName, "Syvanex.Autologon.slnx"))) continue;
-            var serverBin = Path.Combine(dir.FullName, "004_SyvanexAutologonServer", "src", "bin", configuration, tfm);
+            var serverBin = Path.Combine(dir.FullName, "src", "Syvanex.Autologon.Server", "bin", configuration, tfm);
             if (File.Exists(Path.Combine(serverBin, "Syvanex.Autologon.Server.dll"))) return serverBin;
         }
-        throw new DirectoryNotFoundException("Built server not found; build 004_SyvanexAutologonServer/src first.");
+        throw new DirectoryNotFoundException("Built server not found; build src/Syvanex.Autologon.Server first.");
     }
 }
