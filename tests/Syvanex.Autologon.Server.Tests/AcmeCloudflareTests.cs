@@ -6,7 +6,7 @@ using Syvanex.Autologon.Server.Services.Acme;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 9, job 3: CloudflareDnsProvider's record handling over the "acme-dns" HttpClient, against a handler that
+/// <summary>CloudflareDnsProvider's record handling over the "acme-dns" HttpClient, against a handler that
 /// answers as Cloudflare's v4 API documents (zones, dns_records list/create/delete, the success/errors/result envelope).</summary>
 public class AcmeCloudflareTests
 {

@@ -10,7 +10,7 @@ using Syvanex.Autologon.Server.Services.Acme;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 9, job 4's rule: AcmeRenewalService, registered as Program.cs does, on a server's database and a clock
+/// <summary>AcmeRenewalService, registered as Program.cs does, on a server's database and a clock
 /// of its own, renews inside the 30-day window and leaves a younger certificate alone.</summary>
 public class AcmeRenewalTests
 {

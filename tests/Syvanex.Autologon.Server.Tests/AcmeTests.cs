@@ -10,7 +10,7 @@ using Syvanex.Autologon.Server.Data.Models;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 9, jobs 1 and 4: HTTP-01 through pebble, which probes port 80, so these servers run one at a time.</summary>
+/// <summary>HTTP-01 through pebble, which probes port 80, so these servers run one at a time.</summary>
 [Collection("Port80")]
 public class AcmeHttp01Tests(AcmePort80Server fx) : IClassFixture<AcmePort80Server>
 {
@@ -57,7 +57,7 @@ public class AcmeHttp01Tests(AcmePort80Server fx) : IClassFixture<AcmePort80Serv
     }
 }
 
-/// <summary>Issue 9, jobs 2 and 3: DNS-01 through Route53 on moto_server; Test DNS provider for each provider. The console
+/// <summary>DNS-01 through Route53 on moto_server; Test DNS provider for each provider. The console
 /// stays in self-signed mode, so the renewal service's tick (20 s after the start) runs nothing here.</summary>
 public class AcmeDnsTests(AcmeServer fx) : IClassFixture<AcmeServer>
 {

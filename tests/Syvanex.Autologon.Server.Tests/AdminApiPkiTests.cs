@@ -7,7 +7,7 @@ using Syvanex.Autologon.Shared.Protocol;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 5, job 4: the console certificate push and CA rotation routes, each on a server of its own.</summary>
+/// <summary>The console certificate push and CA rotation routes, each on a server of its own.</summary>
 public class AdminApiPkiTests
 {
     [Fact]

@@ -5,7 +5,7 @@ using Syvanex.Autologon.Shared.Protocol;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 5, job 4: the admin API under /api/admin with X-Admin-Token, on the running server.</summary>
+/// <summary>The admin API under /api/admin with X-Admin-Token, on the running server.</summary>
 public class AdminApiTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Theory]

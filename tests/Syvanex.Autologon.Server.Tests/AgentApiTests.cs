@@ -9,7 +9,7 @@ using Syvanex.Autologon.Shared.Protocol;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 5, jobs 1-3: the agent API through the running server's enrol and agent ports (the logo
+/// <summary>The agent API through the running server's enrol and agent ports (the logo
 /// route is covered with the console's Branding page in SettingsPagesTests).</summary>
 public class AgentApiTests(ServerFixture server) : IClassFixture<ServerFixture>, IAsyncLifetime
 {

@@ -5,7 +5,7 @@ using Syvanex.Autologon.Shared.Protocol;
 namespace Syvanex.Autologon.Server.Tests;
 
 /// <summary>
-/// Issue 7, jobs 5-7 through the running server's console, on agents enrolled through the agent API:
+/// Through the running server's console, on agents enrolled through the agent API:
 /// agent details, agent config and agent diagnostics.
 /// </summary>
 public class AgentsConsoleTests(SignedInConsole console) : IClassFixture<SignedInConsole>

@@ -7,7 +7,7 @@ using static Syvanex.Autologon.Server.Pki.CaRotationPhase;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 4, job 2: the automatic CA rotation's decisions, its dashboard banner, and the hosted
+/// <summary>The automatic CA rotation's decisions, its dashboard banner, and the hosted
 /// service leaving stale and clone-flagged agents out of the gate.</summary>
 public class CaAutoRotationTests
 {

@@ -3,7 +3,7 @@ using Syvanex.Autologon.Server.Auth;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 5, job 5: the server's CLI verbs, run as the server binary against the test database.</summary>
+/// <summary>The server's CLI verbs, run as the server binary against the test database.</summary>
 public class CliTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]

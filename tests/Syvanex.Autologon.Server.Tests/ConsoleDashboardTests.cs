@@ -5,7 +5,7 @@ using Syvanex.Autologon.Server.Data.Models;
 namespace Syvanex.Autologon.Server.Tests;
 
 /// <summary>
-/// Issue 6, job 5, through the running server's console: the dashboard's counts and licence banner, the
+/// Through the running server's console: the dashboard's counts and licence banner, the
 /// License page (Free tier; a token the verifier refuses), and the Help page inside the console layout.
 /// One test only: the licence status is cached for 30 s from the first page that shows it.
 /// </summary>

@@ -10,7 +10,7 @@ using Syvanex.Autologon.Server.Services;
 namespace Syvanex.Autologon.Server.Tests;
 
 /// <summary>
-/// Issue 6, jobs 2 and 3: forced MFA enrolment (Authentication → Require MFA) and passkeys, through the running
+/// Forced MFA enrolment (Authentication → Require MFA) and passkeys, through the running
 /// server's console pages. The passkey is made by a software authenticator here (a P-256 key, "none"
 /// attestation), standing in for the browser and device.
 /// </summary>

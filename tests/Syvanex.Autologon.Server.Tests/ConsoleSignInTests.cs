@@ -10,7 +10,7 @@ using Syvanex.Autologon.Server.Services;
 namespace Syvanex.Autologon.Server.Tests;
 
 /// <summary>
-/// Issue 6, jobs 1 and 4 through the running server's console: local sign-in, forced password change,
+/// Through the running server's console: local sign-in, forced password change,
 /// lockout, sign-out, the Users role refused on admin pages, and the profile. (The server throttles
 /// sign-in posts per address, 10 per 5 minutes: this class stays under that.)
 /// </summary>

@@ -7,7 +7,7 @@ using Syvanex.Autologon.Server.Services;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 6, job 2: TOTP multi-factor sign-in through the running server's console pages.</summary>
+/// <summary>TOTP multi-factor sign-in through the running server's console pages.</summary>
 public class ConsoleTotpTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]

@@ -15,7 +15,7 @@ using Syvanex.Autologon.Server.Services;
 namespace Syvanex.Autologon.Server.Tests;
 
 /// <summary>
-/// Issue 7, jobs 1-4, 8 and 9 through the running server's console: tokens, deploy, groups, fleet,
+/// Through the running server's console: tokens, deploy, groups, fleet,
 /// commands and push.
 /// </summary>
 public class FleetConsoleTests(SignedInConsole console) : IClassFixture<SignedInConsole>

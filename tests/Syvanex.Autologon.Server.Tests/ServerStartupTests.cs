@@ -8,7 +8,7 @@ namespace Syvanex.Autologon.Server.Tests;
 [CollectionDefinition("Port80", DisableParallelization = true)]
 public class Port80Collection;
 
-/// <summary>Issue 4, job 1: the server's own start on an empty database.</summary>
+/// <summary>The server's own start on an empty database.</summary>
 [Collection("Port80")]
 public class ServerStartupTests
 {

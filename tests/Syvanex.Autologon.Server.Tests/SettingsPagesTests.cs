@@ -16,7 +16,7 @@ using Syvanex.Autologon.Shared.Protocol;
 namespace Syvanex.Autologon.Server.Tests;
 
 /// <summary>
-/// Issue 8, jobs 1, 3, 4, 5, 7 and 8 through the running server's Settings pages: General, Branding,
+/// Through the running server's Settings pages: General, Branding,
 /// Authentication, AD domains, Server log and Users. (Sign-ins are throttled 10 per 5 minutes per
 /// address: each test signs in once.)
 /// </summary>

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 8, job 6: Settings → Security through the running server (its own server, as it throttles
+/// <summary>Settings → Security through the running server (its own server, as it throttles
 /// this machine's sign-ins).</summary>
 public class SettingsSecurityTests(ServerFixture server) : IClassFixture<ServerFixture>
 {

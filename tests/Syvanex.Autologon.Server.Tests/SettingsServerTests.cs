@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 8, job 2: Settings → Server through the running server.</summary>
+/// <summary>Settings → Server through the running server.</summary>
 public class SettingsServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]

@@ -4,7 +4,7 @@ using Syvanex.Autologon.Server.Services;
 
 namespace Syvanex.Autologon.Server.Tests;
 
-/// <summary>Issue 4, job 3: PasswordHasher and Totp as local sign-in (LocalAccountService) uses them, on the
+/// <summary>PasswordHasher and Totp as local sign-in (LocalAccountService) uses them, on the
 /// bootstrap admin the running server seeded.</summary>
 public class SignInTests(ServerFixture server) : IClassFixture<ServerFixture>
 {

@@ -13,7 +13,7 @@ using Syvanex.Autologon.Server.Services;
 namespace Syvanex.Autologon.Server.Tests;
 
 /// <summary>
-/// Issue 10, job 4: Entra group overage, through its own code. Graph is a fixed cloud host, so its answer comes
+/// Entra group overage, through its own code. Graph is a fixed cloud host, so its answer comes
 /// from a handler in the HttpClient that EntraGroupOverage is given.
 /// </summary>
 public class SsoEntraOverageTests
@@ -59,7 +59,7 @@ public class SsoEntraOverageTests
     }
 }
 
-/// <summary>Issue 10, job 4: the SSO user lifecycle sweep, through its own code on a database of its own.</summary>
+/// <summary>The SSO user lifecycle sweep, through its own code on a database of its own.</summary>
 public class SsoLifecycleTests : IAsyncLifetime
 {
     private readonly string _database = "autologon_test_" + Guid.NewGuid().ToString("N")[..12];

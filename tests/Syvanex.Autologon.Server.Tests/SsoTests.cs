@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace Syvanex.Autologon.Server.Tests;
 
 /// <summary>
-/// Issue 10: the console's SSO sign-in, run against the OIDC provider stand-in (stubs/OidcProvider) through the
+/// The console's SSO sign-in, run against the OIDC provider stand-in (stubs/OidcProvider) through the
 /// real server process: the browser's redirects are followed by hand with a cookie-keeping client.
 /// </summary>
 public class SsoTests(SsoFixture fx) : IClassFixture<SsoFixture>
