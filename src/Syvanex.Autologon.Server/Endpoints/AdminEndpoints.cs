@@ -10,7 +10,7 @@ using Syvanex.Autologon.Server.Services;
 namespace Syvanex.Autologon.Server.Endpoints;
 
 /// <summary>
-/// Admin control-plane endpoints under /api/admin/*. See PLAN.md §3.3 row 7.
+/// Admin control-plane endpoints under /api/admin/*.
 /// Protected by <see cref="AdminTokenFilter"/>.
 /// </summary>
 public static class AdminEndpoints
@@ -37,22 +37,22 @@ public static class AdminEndpoints
         group.MapPut("/agents/{id:guid}/diagnostics", SetDiagnostics);
         group.MapGet("/agents/{id:guid}/logs", GetAgentLogs);
 
-        // Licensing (PLAN §4.2b/§4.2e)
+        // Licensing
         group.MapGet("/license", GetLicense);
         group.MapPost("/license", InstallLicense);
         group.MapPost("/license/check", CheckLicense);
 
-        // Console TLS certificate (remote push; PLAN §4.3 phase 4)
+        // Console TLS certificate (remote push)
         group.MapPut("/console-certificate", InstallConsoleCertificate);
 
-        // CA rotation (PLAN §3.2): gate-checked phase machine over the existing JSON CA keys.
+        // CA rotation: gate-checked phase machine over the existing JSON CA keys.
         group.MapGet("/ca-rotation", CaRotationStatus);
         // The action is a free route segment. Unknown values reach the handler and get a 404 from
         // its switch, not from routing.
         group.MapPost("/ca-rotation/{action}", CaRotationAction);
     }
 
-    /// <summary>Canonical state of the console-cert autorotation (PLAN §3.2, server migration plan):
+    /// <summary>Canonical state of the console-cert autorotation:
     /// both CAs with identity + expiry, the effective options, the fleet readiness counts, whether
     /// promote/retire are currently gate-open, and the recorded timestamps. The UI polls this while a
     /// rotation is in flight.</summary>
@@ -132,7 +132,7 @@ public static class AdminEndpoints
         return await CaRotationStatus(rotation, config, ct);
     }
 
-    /// <summary>Remote on/off for agent debug-logging + log collection (PLAN R8-determinism-arch.md §6g).
+    /// <summary>Remote on/off for agent debug-logging + log collection.
     /// Disabling also wipes the agent's buffered log rows — collection is opt-in and transient.</summary>
     private static async Task<IResult> SetDiagnostics(
         Guid id, SetDiagnosticsRequest req, AutologonDbContext db, AgentConfigService configService,
@@ -189,7 +189,7 @@ public static class AdminEndpoints
         return Results.Ok(new { id, count = rows.Count, lines });
     }
 
-    // ----- license (PLAN §4.2b/§4.2e) -----
+    // ----- license -----
 
     private static async Task<IResult> GetLicense(LicenseService licenseService, CancellationToken ct)
     {
@@ -207,14 +207,14 @@ public static class AdminEndpoints
             graceEndsUtc = s.GraceEndsUtc,
             licenseFileError = s.LicenseFileError,
             overageAgentIds = s.OverageAgentIds.ToArray(),
-            siteId = s.SiteId.ToString(),                                  // PLAN §4.2b/S3
+            siteId = s.SiteId.ToString(),
             activationRequired = s.ActivationRequired,
-            callHomeStatus = s.CallHomeStatus,                             // PLAN §4.2b/S3 warned phase
+            callHomeStatus = s.CallHomeStatus,                             // warned phase
             lastCallHomeUtc = s.LastCallHomeUtc,
             callHomePending = s.CallHomePending,                           // buffered install awaiting activation
-            lastCallHomeAttemptUtc = s.LastCallHomeAttemptUtc,             // PLAN §4.2b/S11 connectivity diagnostics
+            lastCallHomeAttemptUtc = s.LastCallHomeAttemptUtc,             // connectivity diagnostics
             lastCallHomeError = s.LastCallHomeError,
-            clockTamperSuspected = s.ClockTamperSuspected,                 // PLAN §4.2e/S9: OS clock moved BACKWARDS → Solo
+            clockTamperSuspected = s.ClockTamperSuspected,                 // OS clock moved BACKWARDS → Solo
             reason = s.Reason
         });
     }
@@ -300,7 +300,7 @@ public static class AdminEndpoints
         });
     }
 
-    // ----- console certificate (remote push; PLAN §4.3 phase 4) -----
+    // ----- console certificate (remote push) -----
 
     /// <summary>PUT /api/admin/console-certificate — install a PFX pushed over the admin API, with NO
     /// operator on the console host (the air-gap case). Admin-token-only and HTTPS-only (it carries a
@@ -361,7 +361,7 @@ public static class AdminEndpoints
             var loaded = provider.InstallPushedCertificate(pfx, password);
             // Swap only runs after the install succeeded, so the holder never sees a certificate
             // that failed validation.
-            holder.Swap(loaded); // cached, not record-restarted (PLAN CA §1.6.10)
+            holder.Swap(loaded); // cached, not record-restarted
             var cert = loaded.Leaf;
             log.LogInformation(
                 "Console TLS certificate installed via admin API from {Remote}: subject={Subject}, thumbprint={Thumb}, expires {Exp:u}, intermediates={Chain}",
@@ -397,7 +397,7 @@ public static class AdminEndpoints
                 enrolledAt = a.EnrolledAt,
                 lastSeenAt = a.LastSeenAt,
                 lastKnownConfigVersion = a.LastKnownConfigVersion,   // 0 / null = never pulled config
-                cloneSuspectedAt = a.CloneSuspectedAt,               // PLAN R8-ID-V4.md §5c.2
+                cloneSuspectedAt = a.CloneSuspectedAt,
                 autoLogonFailedAt = a.AutoLogonFailedAt,             // agent-reported OS AutoLogon rejection (e.g. 0xC000006D preAuth)
                 autoLogonFailureReason = a.AutoLogonFailureReason
             })
@@ -473,7 +473,7 @@ public static class AdminEndpoints
         return Results.Ok(new { cmd.Id, cmd.Type, cmd.State, cmd.CreatedAt });
     }
 
-    /// <summary>Set/clear the agent's rename+reboot schedule (plan 2026-06-25 2b.5). The payload is
+    /// <summary>Set/clear the agent's rename+reboot schedule. The payload is
     /// validated + canonicalised; empty clears. Bumps the config version so the agent picks it up on
     /// its next poll.</summary>
     private static async Task<IResult> SetSchedule(
@@ -527,7 +527,7 @@ public static class AdminEndpoints
         AgentConfigService configService, ILoggerFactory loggerFactory, CancellationToken ct)
     {
         var log = loggerFactory.CreateLogger("Syvanex.Autologon.Admin");
-        // PLAN R8-det §5f WARNING fix: this endpoint carries a PLAINTEXT service-account password over
+        // This endpoint carries a PLAINTEXT service-account password over
         // the wire — refuse non-HTTPS so it can't be sent as cleartext. A reverse proxy terminating TLS
         // must set X-Forwarded-Proto: https.
         if (!httpContext.Request.IsHttps)
@@ -543,7 +543,7 @@ public static class AdminEndpoints
         if (string.IsNullOrEmpty(req.Password))
             return Results.BadRequest("Password is required.");
 
-        // PLAN §3.9 I3 ADMIN-TIME ENFORCEMENT: an AD service-account credential is assignable only where
+        // I3 ADMIN-TIME ENFORCEMENT: an AD service-account credential is assignable only where
         // CredentialAssignmentPolicy allows it for the agent's identity class and machine domain.
         // Local-account credentials are unrestricted.
         var agent = await db.Agents.FindAsync([id], ct);

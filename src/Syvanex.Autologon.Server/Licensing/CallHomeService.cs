@@ -6,7 +6,7 @@ using Syvanex.Autologon.Licensing.Client;
 namespace Syvanex.Autologon.Server.Licensing;
 
 /// <summary>
-/// LicenseGate call-home (plan §6): activates the installed licence into the cache and heartbeats
+/// LicenseGate call-home: activates the installed licence into the cache and heartbeats
 /// it. Drives <see cref="LicenseService"/>'s cache methods.
 /// </summary>
 public sealed class CallHomeService
@@ -310,7 +310,7 @@ public sealed class CallHomeService
 }
 
 /// <summary>
-/// Operator-facing licensing status snapshot (plan §7).
+/// Operator-facing licensing status snapshot.
 /// </summary>
 public sealed record CallHomeSnapshot
 {

@@ -1,7 +1,7 @@
 namespace Syvanex.Autologon.Server.Services;
 
 /// <summary>
-/// M8 step 4 — pure decision helpers for the agent's internal-CA renewal. The agent reports its
+/// Pure decision helpers for the agent's internal-CA renewal. The agent reports its
 /// trusted-CA SHA-256 thumbprints on heartbeat; <see cref="ShouldRenew"/> says whether a device
 /// cert needs reissuing against the internal CA. Kept static + dependency-free so unit tests
 /// can hit the renewal branches without an agent or network.

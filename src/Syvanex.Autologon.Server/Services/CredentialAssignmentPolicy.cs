@@ -3,7 +3,7 @@ using Syvanex.Autologon.Server.Data.Models;
 namespace Syvanex.Autologon.Server.Services;
 
 /// <summary>
-/// Enforces credential-to-machine assignment rules. Plan (v4) invariant I3.
+/// Enforces credential-to-machine assignment rules (invariant I3).
 ///
 /// Stateless, so it is testable without a server. The server holds the
 /// authenticated domain for an agent, so this runs server-side,
