@@ -49,16 +49,15 @@ static int Run(string[] args)
             }
             case "upgrade-major":
             {
-                var upFs = new RealFileSystem();
                 // A major upgrade gets a DataDirLock so the new data directory can be locked
                 // again.
-                var up = new Upgrader(new ProcessRunner(), new SystemProbe(), upFs, new DataDirLock(new ProcessRunner()));
+                var up = new Upgrader(new ProcessRunner(), new SystemProbe(), new RealFileSystem(), new DataDirLock(new ProcessRunner()));
                 return up.UpgradeMajor(new MajorUpgradeOptions(
                     OldPgBin: cmd.Options["old-pgbin"],
                     NewPgBin: cmd.Options["new-pgbin"],
                     DataDir: cmd.Options["data"],
-                    Role: cmd.Options.TryGetValue("role", out var mroleName) ? mroleName : "autologon",
-                    ServiceName: cmd.Options.TryGetValue("service", out var mserviceName) ? mserviceName : "SyvanexAutologonPg",
+                    Role: cmd.Options.TryGetValue("role", out var role) ? role : "autologon",
+                    ServiceName: cmd.Options.TryGetValue("service", out var serviceName) ? serviceName : "SyvanexAutologonPg",
                     BackupDir: cmd.Options.GetValueOrDefault("backup", ""),
                     AdminFile: cmd.Options["admin-file"],
                     Db: cmd.Options.GetValueOrDefault("db", "autologon")));
@@ -73,12 +72,12 @@ static int Run(string[] args)
             }
             case "uninstall":
             {
-                var unD = new UninstallOptions(
+                var uninstallOptions = new UninstallOptions(
                     DataDir: cmd.Options["data"],
                     AdminFile: cmd.Options.GetValueOrDefault("admin-file", ""),
                     ServiceName: cmd.Options.GetValueOrDefault("service", "SyvanexAutologonPg"),
                     Purge: bool.Parse(cmd.Options.GetValueOrDefault("purge", "false")));
-                return new Uninstaller(new ProcessRunner(), new SystemProbe(), new RealFileSystem()).Uninstall(unD);
+                return new Uninstaller(new ProcessRunner(), new SystemProbe(), new RealFileSystem()).Uninstall(uninstallOptions);
             }
             // An empty verb means no arguments were given, so the usage text is printed.
             case "":

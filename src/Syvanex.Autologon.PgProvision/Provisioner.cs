@@ -86,10 +86,10 @@ public sealed class Provisioner
             if (!ClusterVerification.WaitForDatabase(_runner, o.PgBin, o.Port, superPw, "postgres"))
                 throw new InvalidOperationException("database did not become ready");
             // The role gets no password, so the SSPI lines in pg_hba are its only way in.
-            var r1 = Psql(o, superPw, $"CREATE ROLE {o.Role} LOGIN;");
-            if (r1.ExitCode != 0) throw new InvalidOperationException("role creation failed: " + r1.Output);
-            var r2 = Psql(o, superPw, $"CREATE DATABASE {o.Db} OWNER {o.Role};");
-            if (r2.ExitCode != 0) throw new InvalidOperationException("database creation failed: " + r2.Output);
+            var createRole = Psql(o, superPw, $"CREATE ROLE {o.Role} LOGIN;");
+            if (createRole.ExitCode != 0) throw new InvalidOperationException("role creation failed: " + createRole.Output);
+            var createDb = Psql(o, superPw, $"CREATE DATABASE {o.Db} OWNER {o.Role};");
+            if (createDb.ExitCode != 0) throw new InvalidOperationException("database creation failed: " + createDb.Output);
 
             // 6. authoritative final checks
             var acl = _dataDirLock.Verify(o.DataDir);

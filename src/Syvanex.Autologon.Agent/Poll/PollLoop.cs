@@ -59,11 +59,11 @@ public sealed class PollLoop
 
             // The linked source is cancelled once either task finishes, so the losing delay or
             // force-checkin wait does not linger into the next iteration.
-            using var cts1 = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            var delay = Task.Delay(interval, cts1.Token);
-            var forceTask = _runtime.WaitForceCheckinAsync(cts1.Token);
+            using var waitCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            var delay = Task.Delay(interval, waitCts.Token);
+            var forceTask = _runtime.WaitForceCheckinAsync(waitCts.Token);
             var done = await Task.WhenAny(delay, forceTask);
-            cts1.Cancel();
+            waitCts.Cancel();
 
             if (done == forceTask)
                 _log.LogInformation("Force-checkin triggered");
