@@ -338,7 +338,7 @@ public sealed class Upgrader
         // returns null for a root path.
         var pwFile = Path.Combine(dir, "initdb.pw");
         _fs.WriteAllText(pwFile, st.Password);
-        var initArgs = new List<string> { "-D", st.NewData, "-U", VerifyDb, "--pwfile=" + pwFile,
+        var initArgs = new List<string> { "-D", st.NewData, "-U", SspiClusterConfig.SuperUser, "--pwfile=" + pwFile,
                                           "-A", "scram-sha-256", "-E", "UTF8", "--locale=C" };
         if (checksums)
         {
@@ -396,7 +396,7 @@ public sealed class Upgrader
                 new[] { "--old-bindir", o.OldPgBin, "--new-bindir", o.NewPgBin,
                         "--old-datadir", o.DataDir, "--new-datadir", st.NewData,
                         "--old-port", OldScratchPort.ToString(), "--new-port", NewScratchPort.ToString(),
-                        "--username", VerifyDb });
+                        "--username", SspiClusterConfig.SuperUser });
         }
         finally
         {
@@ -422,7 +422,7 @@ public sealed class Upgrader
     private void RefreshStatistics(MajorUpgradeOptions o, MajorState st)
     {
         var analyzeArgs = new List<string> { "-w", "-h", "localhost", "-p", st.Port.ToString(),
-                                             "-U", VerifyDb, "--all", "--analyze-in-stages" };
+                                             "-U", SspiClusterConfig.SuperUser, "--all", "--analyze-in-stages" };
         // NewMajor is parsed without a guard because Preflight already confirmed that it parses as
         // an int.
         if (int.Parse(st.NewMajor) >= 18)
@@ -679,7 +679,7 @@ public sealed class Upgrader
         {
             return BuildBinPath(newPgBin, dataDir, serviceName);
         }
-        string sep;
+        string arguments;
         string exe;
         if (original.StartsWith('"'))
         {
@@ -689,23 +689,23 @@ public sealed class Upgrader
                 return BuildBinPath(newPgBin, dataDir, serviceName);
             }
             exe = original.Substring(1, end - 1);
-            sep = original.Substring(end + 1);
+            arguments = original.Substring(end + 1);
         }
         else
         {
             var space = original.IndexOf(' ');
             exe = space < 0 ? original : original.Substring(0, space);
-            // sep keeps its leading space, so the original arguments are appended unchanged.
+            // arguments keeps its leading space, so the original arguments are appended unchanged.
             // "C:\pg15\bin\pg_ctl.exe runservice -N x" becomes "\"C:\pg16\bin\pg_ctl.exe\"
             // runservice -N x".
-            sep = space >= 0 ? original.Substring(space) : "";
+            arguments = space >= 0 ? original.Substring(space) : "";
         }
         // A live service already pointed at this exact executable needs no rewrite at all.
         if (string.Equals(exe, newCtl, StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
-        return "\"" + newCtl + "\"" + sep;
+        return "\"" + newCtl + "\"" + arguments;
     }
 
     /// <summary>

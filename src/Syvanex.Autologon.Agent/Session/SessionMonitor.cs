@@ -225,9 +225,9 @@ public sealed class SessionMonitor
     {
         // ToDictionary would throw on a duplicate session id. The surrounding loop catches this
         // and skips the scan.
-        var now = SessionHelper.EnumerateSessions().ToDictionary(s => s.SessionId, s => s.State);
+        var currentStates = SessionHelper.EnumerateSessions().ToDictionary(s => s.SessionId, s => s.State);
 
-        foreach (var kv in now)
+        foreach (var kv in currentStates)
         {
             var sid = kv.Key;
             var current = kv.Value;
@@ -254,14 +254,14 @@ public sealed class SessionMonitor
         }
 
         // Sessions that disappeared — drop them from the state map.
-        foreach (var sid in _previousStates.Keys.Except(now.Keys).ToList())
+        foreach (var sid in _previousStates.Keys.Except(currentStates.Keys).ToList())
         {
             _log.LogDebug("Session {Id} ended", sid);
             _previousStates.Remove(sid);
         }
 
         // Snapshot the new state for next tick.
-        foreach (var kv in now)
+        foreach (var kv in currentStates)
         {
             _previousStates[kv.Key] = kv.Value;
         }

@@ -30,9 +30,8 @@ internal static class UserProgramCloser
     /// up to <paramref name="grace"/>, then kills survivors. Returns the count force-killed.</summary>
     public static int CloseAll(ILogger log, TimeSpan? grace = null)
     {
-        // Despite its name, this variable holds the grace period. A null argument means
-        // DefaultGrace, 15 s.
-        var sessionsToClear = grace ?? DefaultGrace;
+        // A null argument means DefaultGrace, 15 s.
+        var effectiveGrace = grace ?? DefaultGrace;
 
         var interactive = SessionHelper
             .EnumerateSessions()
@@ -74,7 +73,7 @@ internal static class UserProgramCloser
         if (victims.Count == 0) return 0;
 
         log.LogInformation("Closing {Count} user program(s) before logoff (grace {Grace}s)",
-            victims.Count, (int)sessionsToClear.TotalSeconds);
+            victims.Count, (int)effectiveGrace.TotalSeconds);
 
         foreach (var p in victims)
         {
@@ -87,7 +86,7 @@ internal static class UserProgramCloser
             catch { /* already gone / no window */ }
         }
 
-        var deadline = DateTime.UtcNow + sessionsToClear;
+        var deadline = DateTime.UtcNow + effectiveGrace;
         while (DateTime.UtcNow < deadline)
         {
             // The loop polls every 500 ms and ends early once every victim has exited, so a 15 s

@@ -128,14 +128,14 @@ public class AdminUserProvisioner
 
         if (groupSet.Count > 0)
         {
-            var maxMappedRole = (await _db.GroupRoleMappings
+            var mappedRoles = (await _db.GroupRoleMappings
                 .Where(m => m.ProviderId == providerId)
                 .ToListAsync(ct))
                 .Where(m => groupSet.Contains(m.IdpGroup.Trim().ToLowerInvariant()))
                 .Select(m => (AdminRole?)m.Role)
                 .ToList();
 
-            if (maxMappedRole.Count > 0) return maxMappedRole.Max();
+            if (mappedRoles.Count > 0) return mappedRoles.Max();
         }
 
         // No group mapping for this provider matched: fall back to the provider's default role, or

@@ -127,7 +127,7 @@ public sealed class ConfigureOidcOptions : IConfigureNamedOptions<OpenIdConnectO
                 {
                     _log.LogError(remoteFailureContext.Failure,
                         "SSO login failed before reaching the Autologon Manager's own authorization checks.");
-                    var snapshot2 = _sso.Snapshot;
+                    var currentSnapshot = _sso.Snapshot;
                     // The full exception is only kept when verbose logging is on.
                     var failureDetail = remoteFailureContext.Failure is null
                         ? null
@@ -138,7 +138,7 @@ public sealed class ConfigureOidcOptions : IConfigureNamedOptions<OpenIdConnectO
                     // downgraded to a warning.
                     try
                     {
-                        await RecordSignInAsync(remoteFailureContext.HttpContext, snapshot2, $"SSO sign-in FAILED via {snapshot2.DisplayName}: protocol/configuration error before " +
+                        await RecordSignInAsync(remoteFailureContext.HttpContext, currentSnapshot, $"SSO sign-in FAILED via {currentSnapshot.DisplayName}: protocol/configuration error before " +
                             $"the identity was verified ({remoteFailureContext.Failure?.Message})",
                             failureDetail);
                     }

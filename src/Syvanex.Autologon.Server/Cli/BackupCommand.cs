@@ -235,7 +235,7 @@ public static class BackupCommand
             plainBackedUp);
         entries["manifest.json"] = BackupContainer.Json(manifest);
 
-        byte[] sealedBytes = BackupContainer.Seal(entries, passphrase, 600000);
+        byte[] sealedBytes = BackupContainer.Seal(entries, passphrase, BackupContainer.Iterations);
 
         // The plaintext secrets leave memory here.
         foreach (string key in entries.Keys.Where(k => k.StartsWith("secret-files/")).ToList())
@@ -459,26 +459,26 @@ public static class BackupCommand
     /// </summary>
     private static async Task RestoreDatabaseAsync(string adminCs, string appRole, string pgBin, byte[] dump)
     {
-        NpgsqlConnectionStringBuilder init = new(adminCs);
-        string dbName = init.Database ?? "autologon";
+        NpgsqlConnectionStringBuilder target = new(adminCs);
+        string dbName = target.Database ?? "autologon";
         string dumpFile = Path.Combine(Path.GetTempPath(), $"skyr-restore-{Guid.NewGuid():N}.dump");
         // pg_restore reads from a file, so the dump is written to a uniquely named temp file. The
         // finally removes it whether the restore succeeds or not.
         await File.WriteAllBytesAsync(dumpFile, dump);
         try
         {
-            bool dropped;
+            bool isSuperuser;
             await using (NpgsqlConnection conn = new(adminCs))
             {
                 await conn.OpenAsync();
-                await using NpgsqlCommand fromDb = new("SELECT rolsuper FROM pg_roles WHERE rolname = current_user", conn);
-                object? isSuper = await fromDb.ExecuteScalarAsync();
+                await using NpgsqlCommand superuserQuery = new("SELECT rolsuper FROM pg_roles WHERE rolname = current_user", conn);
+                object? isSuper = await superuserQuery.ExecuteScalarAsync();
                 // The "is true" test treats a null result, when no matching role row exists, the
                 // same as a non-superuser. Those cases take the pg_restore --clean path.
-                dropped = isSuper is true;
+                isSuperuser = isSuper is true;
             }
 
-            if (dropped)
+            if (isSuperuser)
             {
                 // Database-level maintenance runs on the postgres database, not the one being dropped.
                 NpgsqlConnectionStringBuilder adminDb = new(adminCs) { Database = "postgres", Pooling = false };
@@ -502,7 +502,7 @@ public static class BackupCommand
 
                 // Owner and ACLs are dropped; the restored objects belong to the application role.
                 await RunPgAsync(pgBin, "pg_restore",
-                    init, ["--no-owner", "--no-privileges", $"--role={appRole}", "--exit-on-error", "-d", dbName, dumpFile]);
+                    target, ["--no-owner", "--no-privileges", $"--role={appRole}", "--exit-on-error", "-d", dbName, dumpFile]);
 
                 // Stale pooled connections would still point at the dropped database.
                 NpgsqlConnection.ClearAllPools();
@@ -510,7 +510,7 @@ public static class BackupCommand
             else
             {
                 await RunPgAsync(pgBin, "pg_restore",
-                    init, ["--clean", "--if-exists", "--no-owner", "--no-privileges", "--exit-on-error", "-d", dbName, dumpFile]);
+                    target, ["--clean", "--if-exists", "--no-owner", "--no-privileges", "--exit-on-error", "-d", dbName, dumpFile]);
             }
         }
         finally
@@ -652,21 +652,21 @@ public static class BackupCommand
 
             // Tolerate a trailing newline so the file can be produced with plain text editors,
             // but not leading or interior whitespace - that would make the wrong passphrase.
-            string file1 = File.ReadAllText(file).TrimEnd('\r', '\n');
-            BackupContainer.CheckPassphrase(file1);
-            return file1;
+            string filePassphrase = File.ReadAllText(file).TrimEnd('\r', '\n');
+            BackupContainer.CheckPassphrase(filePassphrase);
+            return filePassphrase;
         }
 
-        string p1 = Prompt("Backup passphrase: ");
-        BackupContainer.CheckPassphrase(p1);
+        string passphrase = Prompt("Backup passphrase: ");
+        BackupContainer.CheckPassphrase(passphrase);
         // The repeat is asked only when creating a backup. Restore takes a single entry, since a
         // wrong one fails when the archive is opened.
-        if (confirm && Prompt("Repeat passphrase: ") != p1)
+        if (confirm && Prompt("Repeat passphrase: ") != passphrase)
         {
             throw new BackupException("The passphrases do not match.");
         }
 
-        return p1;
+        return passphrase;
     }
 
     /// <summary>Reads a line from the console without echoing it.</summary>

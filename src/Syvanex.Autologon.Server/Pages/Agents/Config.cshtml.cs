@@ -168,29 +168,29 @@ public class ConfigModel : PageModel
             }
         }
 
-        var areaConfig = await _db.AgentConfigs.Include(c => c.Credential).FirstOrDefaultAsync(c => c.AgentId == id, ct);
+        var agentConfig = await _db.AgentConfigs.Include(c => c.Credential).FirstOrDefaultAsync(c => c.AgentId == id, ct);
         // The config row is created lazily on the first save for an agent. The same happens in the
         // Overrides handler.
-        if (areaConfig is null) { areaConfig = new AgentConfig { Id = Guid.NewGuid(), AgentId = id }; _db.AgentConfigs.Add(areaConfig); }
+        if (agentConfig is null) { agentConfig = new AgentConfig { Id = Guid.NewGuid(), AgentId = id }; _db.AgentConfigs.Add(agentConfig); }
         // CreatedAt is set only when the credential is first created. Replacing a credential keeps
         // the row and its CreatedAt.
-        areaConfig.Credential ??= new Credential { Id = Guid.NewGuid(), CreatedAt = DateTimeOffset.UtcNow };
+        agentConfig.Credential ??= new Credential { Id = Guid.NewGuid(), CreatedAt = DateTimeOffset.UtcNow };
         // A Credential loaded through Include is already tracked and must not be added again. Only
         // the one just created by ??= is Detached and needs an explicit Add.
-        if (_db.Entry(areaConfig.Credential).State == EntityState.Detached) _db.Credentials.Add(areaConfig.Credential);
-        areaConfig.Credential.Type = credType;
-        areaConfig.Credential.Username = Cred.Username.Trim();
+        if (_db.Entry(agentConfig.Credential).State == EntityState.Detached) _db.Credentials.Add(agentConfig.Credential);
+        agentConfig.Credential.Type = credType;
+        agentConfig.Credential.Username = Cred.Username.Trim();
         // This stores the domain as the operator submitted it, trimmed. It may be the NetBIOS
         // form, not domainConfig.Domain. Non-AD types always get null here, so switching a
         // credential away from AD clears a stale domain.
-        areaConfig.Credential.Domain = credType == Syvanex.Autologon.Shared.Protocol.CredentialType.ActiveDirectory ? Blank(Cred.Domain) : null;
+        agentConfig.Credential.Domain = credType == Syvanex.Autologon.Shared.Protocol.CredentialType.ActiveDirectory ? Blank(Cred.Domain) : null;
         // The password is re-encrypted on every credential save, so there is no path that keeps
         // the previous ciphertext.
-        areaConfig.Credential.EncryptedPassword = AgentConfigService.EncryptPassword(Cred.Password);
-        areaConfig.Credential.UpdatedAt = DateTimeOffset.UtcNow;
+        agentConfig.Credential.EncryptedPassword = AgentConfigService.EncryptPassword(Cred.Password);
+        agentConfig.Credential.UpdatedAt = DateTimeOffset.UtcNow;
         // Saving a credential forces AutoLogon on, overriding any "inherit" or "off" override. A
         // later Overrides post can set it back.
-        areaConfig.AutoLogon = true; // a set credential implies we want it used
+        agentConfig.AutoLogon = true; // a set credential implies we want it used
         // The version bump runs before SaveChangesAsync, so any tracked changes it makes are
         // written in the same save as the credential.
         await _configService.BumpVersionAsync(agent, ct);
@@ -222,22 +222,22 @@ public class ConfigModel : PageModel
 
         // No Include here, so the existing Credential is not loaded and stays as it is. This form
         // only replaces override columns.
-        var areaConfig = await _db.AgentConfigs.FirstOrDefaultAsync(c => c.AgentId == id, ct);
-        if (areaConfig is null) { areaConfig = new AgentConfig { Id = Guid.NewGuid(), AgentId = id }; _db.AgentConfigs.Add(areaConfig); }
+        var agentConfig = await _db.AgentConfigs.FirstOrDefaultAsync(c => c.AgentId == id, ct);
+        if (agentConfig is null) { agentConfig = new AgentConfig { Id = Guid.NewGuid(), AgentId = id }; _db.AgentConfigs.Add(agentConfig); }
         // Every override is overwritten on each post, so a field left at "inherit" clears a
         // previously set value to null.
-        areaConfig.AutoLogon = Tri(Ovr.AutoLogon);
-        areaConfig.AutoUnlock = Tri(Ovr.AutoUnlock);
-        areaConfig.AutoRelogon = Tri(Ovr.AutoRelogon);
-        areaConfig.LockAfterLogon = Tri(Ovr.LockAfterLogon);
-        areaConfig.HandleLegalNotice = Tri(Ovr.HandleLegalNotice);
-        areaConfig.HandleCtrlAltDel = Tri(Ovr.HandleCtrlAltDel);
-        areaConfig.RotationEnabled = Tri(Ovr.RotationEnabled);
-        areaConfig.CloseProgramsBeforeLogoff = Tri(Ovr.CloseProgramsBeforeLogoff);
-        areaConfig.SuppressNativeAutoLogon = Tri(Ovr.SuppressNativeAutoLogon);
-        areaConfig.RotationSchedule = cronExpr;
-        areaConfig.ScheduleJson = schedJson;
-        areaConfig.PollIntervalSeconds = Ovr.PollIntervalSeconds;
+        agentConfig.AutoLogon = Tri(Ovr.AutoLogon);
+        agentConfig.AutoUnlock = Tri(Ovr.AutoUnlock);
+        agentConfig.AutoRelogon = Tri(Ovr.AutoRelogon);
+        agentConfig.LockAfterLogon = Tri(Ovr.LockAfterLogon);
+        agentConfig.HandleLegalNotice = Tri(Ovr.HandleLegalNotice);
+        agentConfig.HandleCtrlAltDel = Tri(Ovr.HandleCtrlAltDel);
+        agentConfig.RotationEnabled = Tri(Ovr.RotationEnabled);
+        agentConfig.CloseProgramsBeforeLogoff = Tri(Ovr.CloseProgramsBeforeLogoff);
+        agentConfig.SuppressNativeAutoLogon = Tri(Ovr.SuppressNativeAutoLogon);
+        agentConfig.RotationSchedule = cronExpr;
+        agentConfig.ScheduleJson = schedJson;
+        agentConfig.PollIntervalSeconds = Ovr.PollIntervalSeconds;
         await _configService.BumpVersionAsync(agent, ct);
         await _db.SaveChangesAsync(ct);
         _logger.LogInformation("Console: per-agent overrides set for agent {AgentId} by {Who}", id, User.Identity?.Name);

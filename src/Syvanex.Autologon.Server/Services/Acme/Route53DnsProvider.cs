@@ -86,13 +86,13 @@ public sealed class Route53DnsProvider : IDnsChallengeProvider, IDisposable
             return _hostedZoneId;
         }
 
-        ListHostedZonesResponse resp2;
+        ListHostedZonesResponse zonesResponse;
         // Only the first page of ListHostedZones is read, so zones not on it are matched only
         // through a configured id.
-        try { resp2 = await _client.ListHostedZonesAsync(new ListHostedZonesRequest(), ct); }
+        try { zonesResponse = await _client.ListHostedZonesAsync(new ListHostedZonesRequest(), ct); }
         catch (AmazonServiceException ex) { throw new InvalidOperationException(DescribeAwsFailure(ex, "list hosted zones"), ex); }
         string? best = null; int bestLen = -1;
-        foreach (HostedZone z in resp2.HostedZones)
+        foreach (HostedZone z in zonesResponse.HostedZones)
         {
             string name = z.Name;
             if (!host.EndsWith(name, StringComparison.OrdinalIgnoreCase)) continue;
