@@ -47,8 +47,7 @@ internal class Program
             _ => args[0],
         };
 
-        var verbStr = verb;
-        if (verbStr == null)
+        if (verb == null)
         {
             PrintUsage();
             return 0;
@@ -60,7 +59,7 @@ internal class Program
 
         try
         {
-            var response = await SendAsync(verbStr, cts.Token);
+            var response = await SendAsync(verb, cts.Token);
             // The user's own word is passed, not the mapped verb, so only "status" and "config"
             // get formatted output; a raw "get-status" prints indented JSON.
             PrintResponse(args[0], response);

@@ -42,7 +42,7 @@ namespace Syvanex.Autologon.Agent.Commands
             {
                 // Matching on the type string is exact and case-sensitive; any other value,
                 // including a different casing, falls through to the unknown-command failure.
-                var result = cmd.Type switch
+                return cmd.Type switch
                 {
                     "force-logoff" => ForceLogoff(cmd),
                     "force-logon" => ForceLogonStub(cmd),
@@ -53,7 +53,6 @@ namespace Syvanex.Autologon.Agent.Commands
                     "reset-password" => await ResetPasswordAsync(cmd, ct),
                     _ => Fail(cmd.CommandId, $"Unknown command type '{cmd.Type}'"),
                 };
-                return result;
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)

@@ -262,12 +262,11 @@ public sealed class EnrollmentClient
 
     private static HttpClient NewClient(HttpClientHandler handler, EnrollmentXml xml)
     {
-        var client = new HttpClient(handler)
+        return new HttpClient(handler)
         {
             BaseAddress = new Uri($"https://{xml.ServerAddress}:{xml.EnrollPort}"),
             Timeout = TimeSpan.FromSeconds(30),
         };
-        return client;
     }
 
     internal static (RSACng Rsa, string KeyName) CreateMachineKey()

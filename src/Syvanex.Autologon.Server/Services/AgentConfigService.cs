@@ -44,7 +44,7 @@ public class AgentConfigService
             };
         }
 
-        var body = new ConfigBody
+        return new ConfigBody
         {
             Credential = cred,
             AutoLogon = cfg?.AutoLogon ?? group.AutoLogon,
@@ -64,7 +64,6 @@ public class AgentConfigService
             Diagnostics = cfg?.Diagnostics ?? group.Diagnostics,
             LastRotatedAt = cfg?.Credential?.LastRotatedAt
         };
-        return body;
     }
 
     public async Task BumpVersionAsync(Agent agent, CancellationToken ct = default)
