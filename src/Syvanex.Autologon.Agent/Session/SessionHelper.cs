@@ -112,9 +112,9 @@ internal static class SessionHelper
     {
         var id = NativeMethods.WTSGetActiveConsoleSessionId();
 
-        // 0xFFFFFFFF is the documented "no console session attached" value, such as during a
-        // session switch.
-        return id == 0xFFFFFFFF ? null : (int)id;
+        // INVALID_SESSION_ID is the documented "no console session attached" value, such as
+        // during a session switch.
+        return id == NativeMethods.INVALID_SESSION_ID ? null : (int)id;
     }
 
     /// <summary>

@@ -157,7 +157,7 @@ public sealed class SessionMonitor
         }
         // A null result (query failed) is not 0, so an unknown lock state never triggers a
         // disconnect.
-        if (flags != 0) return;
+        if (flags != NativeMethods.WTS_SESSIONSTATE_LOCK) return;
 
         // No user signed into the console: nothing to unlock.
         if (string.IsNullOrEmpty(SessionHelper.GetSessionUserName(consoleSid.Value))) return;
@@ -165,7 +165,7 @@ public sealed class SessionMonitor
         // A console session served over a remote transport (RDP) is left alone.
         var protocol = SessionHelper.GetClientProtocolType(consoleSid.Value);
         // An unknown protocol (null) is treated as console and does not block the unlock.
-        if (protocol is not null && protocol != 0)
+        if (protocol is not null && protocol != NativeMethods.WTS_PROTOCOL_CONSOLE)
         {
             // Log only on transition so each hold doesn't re-write this every tick.
             if (_lastConsoleProtocol != protocol)
@@ -178,7 +178,7 @@ public sealed class SessionMonitor
             return;
         }
         // The console state is recorded here so the next switch to a remote transport logs again.
-        _lastConsoleProtocol = protocol ?? 0;
+        _lastConsoleProtocol = protocol ?? NativeMethods.WTS_PROTOCOL_CONSOLE;
 
         // Rate-limit re-fires so a stuck lock-state doesn't keep disconnecting the same session.
         // The stamp is set before the disconnect, so a failed attempt is retried after 3 s.
@@ -451,7 +451,7 @@ public sealed class SessionMonitor
         // A different user holds the console — including when it is locked. Log it off so the
         // provider signs the kiosk account in. Remote (RDP) sessions are never touched.
         var protocol = SessionHelper.GetClientProtocolType(consoleSid.Value);
-        if (protocol is not null && protocol != 0)
+        if (protocol is not null && protocol != NativeMethods.WTS_PROTOCOL_CONSOLE)
         {
             _log.LogInformation("Scheduled logon: console served over a remote transport; leaving that session alone.");
             return;

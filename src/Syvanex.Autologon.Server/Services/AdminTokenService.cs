@@ -51,7 +51,7 @@ public sealed class AdminTokenService
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
         // The token table is used as a single row keyed by Id 1.
-        var row = await db.AdminApiTokens.AsNoTracking().FirstOrDefaultAsync(r => r.Id == 1, ct);
+        var row = await db.AdminApiTokens.AsNoTracking().FirstOrDefaultAsync(r => r.Id == AdminApiToken.SingletonId, ct);
         _row = row;
         // An undecryptable blob, e.g. a database moved to another machine under machine-scope
         // DPAPI, leaves Current null rather than throwing at startup.
@@ -66,7 +66,7 @@ public sealed class AdminTokenService
             var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
             // Seeding happens only when row 1 is absent, so changing Admin:Token later has no
             // effect; only a rotation replaces the stored token.
-            if (!await db.AdminApiTokens.AnyAsync(r => r.Id == 1, ct))
+            if (!await db.AdminApiTokens.AnyAsync(r => r.Id == AdminApiToken.SingletonId, ct))
             {
                 var cfg = config["Admin:Token"];
                 var fromConfig = !string.IsNullOrWhiteSpace(cfg);
@@ -75,7 +75,7 @@ public sealed class AdminTokenService
                 var seed = fromConfig ? cfg!.Trim() : Generate();
                 db.AdminApiTokens.Add(new AdminApiToken
                 {
-                    Id = 1,
+                    Id = AdminApiToken.SingletonId,
                     TokenProtected = Protect(System.Text.Encoding.UTF8.GetBytes(seed)),
                     CreatedAt = DateTimeOffset.UtcNow
                 });
@@ -108,11 +108,11 @@ public sealed class AdminTokenService
         using (var scope = _scopeFactory.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
-            var row = await db.AdminApiTokens.FirstOrDefaultAsync(r => r.Id == 1, ct);
+            var row = await db.AdminApiTokens.FirstOrDefaultAsync(r => r.Id == AdminApiToken.SingletonId, ct);
             if (row is null)
             {
                 // Rotation also works before seeding, creating row 1 itself.
-                row = new AdminApiToken { Id = 1, CreatedAt = DateTimeOffset.UtcNow };
+                row = new AdminApiToken { Id = AdminApiToken.SingletonId, CreatedAt = DateTimeOffset.UtcNow };
                 db.AdminApiTokens.Add(row);
             }
             row.TokenProtected = Protect(System.Text.Encoding.UTF8.GetBytes(token));

@@ -45,13 +45,13 @@ public sealed class ConsoleCertModeService : IConsoleCertModeProvider
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
         // The settings table is a single row with id 1; every read and write targets that row.
-        var row = await db.ConsoleCertSettings.FirstOrDefaultAsync(r => r.Id == 1, ct);
+        var row = await db.ConsoleCertSettings.FirstOrDefaultAsync(r => r.Id == ConsoleCertSettings.SingletonId, ct);
         if (row is null)
         {
             // The configuration is consulted only when the row is missing; after seeding, the
             // database value wins even if configuration later changes.
             var seed = ConsoleCertModes.Resolve(_config);
-            row = new ConsoleCertSettings { Id = 1, Mode = seed.ToString() };
+            row = new ConsoleCertSettings { Id = ConsoleCertSettings.SingletonId, Mode = seed.ToString() };
             db.ConsoleCertSettings.Add(row);
             await db.SaveChangesAsync(ct);
             _log.LogInformation("Console cert mode seeded: {Mode}", row.Mode);
@@ -66,7 +66,7 @@ public sealed class ConsoleCertModeService : IConsoleCertModeProvider
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
         var row = await db.ConsoleCertSettings.AsNoTracking()
-            .FirstOrDefaultAsync(r => r.Id == 1, ct);
+            .FirstOrDefaultAsync(r => r.Id == ConsoleCertSettings.SingletonId, ct);
         // A missing row leaves the in-memory mode unchanged instead of resetting it.
         if (row is not null)
         {
@@ -79,8 +79,8 @@ public sealed class ConsoleCertModeService : IConsoleCertModeProvider
         using (var scope = _scopeFactory.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
-            var row = await db.ConsoleCertSettings.FirstOrDefaultAsync(r => r.Id == 1, ct)
-                ?? db.ConsoleCertSettings.Add(new ConsoleCertSettings { Id = 1 }).Entity;
+            var row = await db.ConsoleCertSettings.FirstOrDefaultAsync(r => r.Id == ConsoleCertSettings.SingletonId, ct)
+                ?? db.ConsoleCertSettings.Add(new ConsoleCertSettings { Id = ConsoleCertSettings.SingletonId }).Entity;
             row.Mode = mode.ToString();
             row.UpdatedAt = DateTimeOffset.UtcNow;
             row.UpdatedBy = updatedBy;

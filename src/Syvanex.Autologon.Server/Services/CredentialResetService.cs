@@ -56,7 +56,7 @@ public sealed class CredentialResetService
 
         // A fresh 20-character password is made on every call, before the type branch, so both
         // paths return the value they applied or queued.
-        var newPassword = passwordGenerator.Generate(20);
+        var newPassword = passwordGenerator.Generate(PasswordGenerator.DefaultLength);
 
         if (cred.Type == CredentialType.ActiveDirectory)
         {

@@ -499,7 +499,7 @@ public sealed class LocalAccountService
         foreach (var raw in admins)
         {
             var upn = NormUpn(raw); if (upn == "") continue;
-            var seedPw = operatorSupplied ? configuredPw! : new PasswordGenerator().Generate(20);
+            var seedPw = operatorSupplied ? configuredPw! : new PasswordGenerator().Generate(PasswordGenerator.DefaultLength);
             var display = operatorSupplied ? null : AgentConfigService.EncryptPassword(seedPw);
 
             var existing = await _db.AdminUsers.FirstOrDefaultAsync(u => u.Upn == upn, ct);
@@ -572,7 +572,7 @@ public sealed class LocalAccountService
         string? generated = null;
         if (string.IsNullOrWhiteSpace(newPassword))
         {
-            generated = new PasswordGenerator().Generate(20);
+            generated = new PasswordGenerator().Generate(PasswordGenerator.DefaultLength);
             newPassword = generated;
         }
         else if (ValidatePassword(newPassword, await GetPasswordPolicyAsync(ct)) is { } err)

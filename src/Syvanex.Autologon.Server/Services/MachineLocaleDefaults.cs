@@ -41,7 +41,7 @@ public static class MachineLocaleDefaults
         // Null or blank input gives the ISO date.
         if (string.IsNullOrWhiteSpace(shortDatePattern))
         {
-            return "yyyy-MM-dd";
+            return FallbackDate;
         }
 
         var sb = new System.Text.StringBuilder();

@@ -40,7 +40,7 @@ public sealed record ServerSettingsSnapshot(
 }
 
 /// <summary>
-/// The server's own identity/URL/TLS settings (v6). Unlike every other setting store in
+/// The server's own identity/URL/TLS settings. Unlike every other setting store in
 /// this codebase, the values here are consumed at STARTUP — kestrel ports and the
 /// HostFiltering allow-host — which is why (a) the first DB read happens in Program.cs
 /// <i>before</i> those are applied, and (b) a save that changes them is followed by a
@@ -127,7 +127,7 @@ public sealed class ServerSettingsService
         var row = await db.ServerSettings.FirstOrDefaultAsync(ct);
         if (row == null)
         {
-            row = new ServerSettings { Id = 1 };   // explicit — this path doesn't rely on the v6 seed
+            row = new ServerSettings { Id = ServerSettings.SingletonId };   // explicit — this path doesn't rely on a seeded row
             db.ServerSettings.Add(row);
         }
 

@@ -37,7 +37,7 @@ public sealed class AcmeSettingsService
         var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
         // The settings live in a single row keyed Id 1. AsNoTracking is enough because callers
         // only read the returned row.
-        return await db.AcmeSettings.AsNoTracking().FirstOrDefaultAsync(r => r.Id == 1, ct);
+        return await db.AcmeSettings.AsNoTracking().FirstOrDefaultAsync(r => r.Id == AcmeSettings.SingletonId, ct);
     }
 
     /// <summary>Non-secret config for the admin page / next-renewal read (no secrets, no account key).</summary>
@@ -57,12 +57,12 @@ public sealed class AcmeSettingsService
     {
         using var scope = scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
-        var row = await db.AcmeSettings.FirstOrDefaultAsync(r => r.Id == 1, ct);
+        var row = await db.AcmeSettings.FirstOrDefaultAsync(r => r.Id == AcmeSettings.SingletonId, ct);
         // The first save creates the singleton row. Later saves update it in place, so there is
         // never a second row.
         if (row is null)
         {
-            row = new AcmeSettings { Id = 1 };
+            row = new AcmeSettings { Id = AcmeSettings.SingletonId };
             db.AcmeSettings.Add(row);
         }
 
@@ -101,7 +101,7 @@ public sealed class AcmeSettingsService
     {
         using var scope = scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AutologonDbContext>();
-        var row = await db.AcmeSettings.FirstOrDefaultAsync(r => r.Id == 1, ct);
+        var row = await db.AcmeSettings.FirstOrDefaultAsync(r => r.Id == AcmeSettings.SingletonId, ct);
         // If the settings were never saved, there is nothing to record and the outcome is dropped.
         if (row is null) return;
         if (accountKeyPem is not null)
