@@ -44,7 +44,8 @@ public class AcmeHttp01Tests(AcmePort80Server fx) : IClassFixture<AcmePort80Serv
         using (var s = await Acme.SignInAsync(server))
         {
             await s.PostAsync("/Settings/Server?handler=SetMode", ("Mode", "Acme"));
-            await Acme.SaveServerAsync(s, server, "console.acme.test", 80);
+            // Not the other test's name: pebble may still reuse a valid authorization of the account (see .ci/acme-services).
+            await Acme.SaveServerAsync(s, server, "renew.acme.test", 80);
             await Acme.SaveHttp01Async(s);
         }
         await server.ExecuteSqlAsync("UPDATE \"AcmeSettings\" SET \"CertNotAfterUtc\" = @p0", DateTimeOffset.UtcNow.AddDays(10));
@@ -53,7 +54,7 @@ public class AcmeHttp01Tests(AcmePort80Server fx) : IClassFixture<AcmePort80Serv
         await server.WaitForOutputAsync("ACME: certificate expires", TimeSpan.FromSeconds(40));
         await server.WaitForOutputAsync("ACME certificate issued + installed", TimeSpan.FromSeconds(60));
         Assert.True(await server.ScalarAsync<DateTime>("SELECT \"CertNotAfterUtc\" FROM \"AcmeSettings\"") > DateTime.UtcNow.AddYears(1));
-        await Acme.AssertServesPebbleCertificateAsync(server, "console.acme.test");
+        await Acme.AssertServesPebbleCertificateAsync(server, "renew.acme.test");
     }
 }
 
