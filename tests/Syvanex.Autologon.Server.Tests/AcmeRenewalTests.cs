@@ -11,7 +11,8 @@ using Syvanex.Autologon.Server.Services.Acme;
 namespace Syvanex.Autologon.Server.Tests;
 
 /// <summary>AcmeRenewalService, registered as Program.cs does, on a server's database and a clock
-/// of its own, renews inside the 30-day window and leaves a younger certificate alone.</summary>
+/// of its own, renews inside the 30-day window and leaves a younger certificate alone; a failed
+/// issuance leaves the way open for the next.</summary>
 public class AcmeRenewalTests
 {
     [Fact]
@@ -49,6 +50,25 @@ public class AcmeRenewalTests
 
         await renews.GetRequiredService<AcmeRenewalService>().StopAsync(default);
         await young.GetRequiredService<AcmeRenewalService>().StopAsync(default);
+    }
+
+    [Fact]
+    public async Task AnIssuanceThatCouldNotClearTheLastError_DoesNotBlockTheNextOne()
+    {
+        await using var server = await ServerFixture.StartAsync();
+        await server.StopAsync();   // only its database is used
+        await using var services = await ServicesAsync(server, TimeProvider.System);
+        await services.GetRequiredService<AcmeSettingsService>().SaveAsync(new AcmeConfigInput("ops@acme.test", "console.acme.test",
+            false, AcmeChallengeType.Http01, AcmeDnsProvider.Cloudflare, "", "", "", "", "", "", "", "", "", ""), "test");
+        var acme = services.GetRequiredService<AcmeService>();
+
+        await server.ExecuteSqlAsync("ALTER TABLE \"AcmeSettings\" RENAME TO acme_settings_away");   // the database fails
+        await Assert.ThrowsAnyAsync<Exception>(() => acme.IssueAsync());
+        await server.ExecuteSqlAsync("ALTER TABLE acme_settings_away RENAME TO \"AcmeSettings\"");
+
+        Assert.False(await acme.IssueAsync());
+        Assert.StartsWith("HTTP-01 requires Settings → Server's HTTP port to be 80",
+            services.GetRequiredService<AcmeProgressTracker>().Current.Message);
     }
 
     /// <summary>The services the renewal service needs, registered as in Program.cs.</summary>

@@ -104,13 +104,10 @@ public sealed class AcmeService(
             return false;
         }
 
-        // This runs before the try, so if clearing the old error throws, the gate is never
-        // released and all later issuance is skipped.
-        await settings.UpdateStatusAsync(lastError: null, ct: ct);
-        progress.Start();
-
         try
         {
+            await settings.UpdateStatusAsync(lastError: null, ct: ct);
+            progress.Start();
             var result = await IssueCoreAsync(ct);
             // Reached only when IssueCoreAsync returns; any failure goes through the catch below.
             progress.Complete(succeeded: true, message: "Certificate issued and installed.");
