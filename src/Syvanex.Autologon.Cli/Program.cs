@@ -62,8 +62,7 @@ internal class Program
             var response = await SendAsync(verb, cts.Token);
             // The user's own word is passed, not the mapped verb, so only "status" and "config"
             // get formatted output; a raw "get-status" prints indented JSON.
-            PrintResponse(args[0], response);
-            return 0;
+            return PrintResponse(args[0], response) ? 0 : 1;
         }
         catch (Exception ex) when (ex is TimeoutException or OperationCanceledException)
         {
@@ -106,27 +105,26 @@ internal class Program
             ?? throw new InvalidDataException("Empty response from service");
     }
 
-    internal static void PrintResponse(string originalVerb, string json)
+    internal static bool PrintResponse(string originalVerb, string json)
     {
         JsonNode? root;
         // Output that isn't JSON is echoed raw rather than treated as an error, and the exit code
         // stays 0.
         try { root = JsonNode.Parse(json); }
-        catch { Console.WriteLine(json); return; }
+        catch { Console.WriteLine(json); return true; }
 
         var ok = root?["ok"]?.GetValue<bool>();
-        // A missing or null "ok" counts as failure. This path prints to stderr but Main still
-        // returns 0.
+        // A missing or null "ok" counts as failure, printed to stderr; Main then returns 1.
         if (ok != true)
         {
             var error = root?["error"]?.GetValue<string>() ?? "Unknown error";
             Console.Error.WriteLine("Service returned error: " + error);
-            return;
+            return false;
         }
 
         var data = root?["data"];
         // Success with no payload, as force-checkin may return, prints just "OK".
-        if (data == null) { Console.WriteLine("OK"); return; }
+        if (data == null) { Console.WriteLine("OK"); return true; }
 
         switch (originalVerb.ToLowerInvariant())
         {
@@ -142,6 +140,7 @@ internal class Program
                 Console.WriteLine(data.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
                 break;
         }
+        return true;
     }
 
     internal static void PrintStatus(JsonNode data)

@@ -1,5 +1,7 @@
+using System.IO.Pipes;
 using System.Reflection;
 using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
 using Syvanex.Autologon.Agent;
 using Syvanex.Autologon.Agent.Ipc;
 using Syvanex.Autologon.Agent.Session;
@@ -39,6 +41,22 @@ public class CliTests
         var r = await Capture(() => Main("checkin"));
         Assert.Equal(2, r.Exit);
         Assert.Contains("timed out connecting to SyvanexAutologonAgent service", r.Err);
+    }
+
+    [Fact]
+    public async Task A_verb_the_agent_refuses_prints_its_error_and_exits_1()
+    {
+        using var dir = new TempDir();
+        var ipc = new IpcServer(new AgentRuntime(new LocalAgentStore(dir.Path)), NullLogger<IpcServer>.Instance);
+        var pipe = new NamedPipeServerStream(IpcServer.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var handle = typeof(IpcServer).GetMethod("HandleClientAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var serve = pipe.WaitForConnectionAsync().ContinueWith(_ => (Task)handle.Invoke(ipc, [pipe, CancellationToken.None])!).Unwrap();
+
+        var r = await Capture(() => Main("test-logon"));
+        await serve;
+
+        Assert.Equal(1, r.Exit);
+        Assert.Contains("Service returned error: Not available until Phase 3", r.Err);
     }
 
     /// <summary>The response line exactly as the agent's IpcServer writes it (its own JSON options).</summary>
