@@ -16,4 +16,5 @@ public record MajorUpgradeOptions(
 public record MajorRollbackOptions(
     string DataDir, 
     string ServiceName, 
-    string BackupDir = "");
+    string BackupDir = "",
+    string OldPgBin = "");

@@ -68,7 +68,8 @@ static int Run(string[] args)
                 return up.RollbackMajor(new MajorRollbackOptions(
                     DataDir: cmd.Options["data"],
                     ServiceName: cmd.Options.GetValueOrDefault("service", "SyvanexAutologonPg"),
-                    BackupDir: cmd.Options.GetValueOrDefault("backup", "")));
+                    BackupDir: cmd.Options.GetValueOrDefault("backup", ""),
+                    OldPgBin: cmd.Options.GetValueOrDefault("old-pgbin", "")));
             }
             case "uninstall":
             {
@@ -85,7 +86,7 @@ static int Run(string[] args)
                 Console.Error.WriteLine("  check --port <n> [--service <name>]");
                 Console.Error.WriteLine("  upgrade-minor --pgbin <dir> --data <dir> [--role autologon] [--service SyvanexAutologonPg]");
                 Console.Error.WriteLine("  upgrade-major --old-pgbin <dir> --new-pgbin <dir> --data <dir> --admin-file <file> [--role] [--db] [--service] [--backup <dir>]");
-                Console.Error.WriteLine("  upgrade-major-rollback --data <dir> [--service <name>] [--backup <dir>]");
+                Console.Error.WriteLine("  upgrade-major-rollback --data <dir> [--service <name>] [--backup <dir>] [--old-pgbin <dir>]");
                 Console.Error.WriteLine("  uninstall --data <dir> [--admin-file <file>] [--service <name>] [--purge true]");
                 return 1;
             default:

@@ -516,7 +516,8 @@ public sealed class Upgrader
 
     /// <summary>
     /// Restores the retained pre-upgrade cluster: swapping it back requires the rebuilt directory out of
-    /// the way first, so both moves are accounted for. Never deletes the retained backup.
+    /// the way first, so both moves are accounted for. Never deletes the retained backup. Given the old
+    /// binaries, the service is repointed to them and started.
     /// </summary>
     public int RollbackMajor(MajorRollbackOptions o)
     {
@@ -548,6 +549,14 @@ public sealed class Upgrader
         _fs.MoveDirectory(o.DataDir, parked);
         _fs.MoveDirectory(backup, o.DataDir);
         TryDelete(parked);
+        // The service still runs the upgrade's binaries; it is put back on the restored cluster's own
+        // and started.
+        if (o.OldPgBin.Length > 0)
+        {
+            var binPath = RepointedBinPath(QueryBinPath(o.ServiceName), o.OldPgBin, o.DataDir, o.ServiceName);
+            if (binPath is not null) _runner.Run("sc.exe", new[] { "config", o.ServiceName, "binPath=", binPath });
+            _runner.Run("sc.exe", new[] { "start", o.ServiceName });
+        }
         Console.WriteLine($"pg-provision: upgrade-major-rollback: PostgreSQL {retainedMajor} data restored to '{o.DataDir}'.");
         return 0;
     }
@@ -667,10 +676,10 @@ public sealed class Upgrader
 
     /// <summary>
     /// The command line the service runs after a major upgrade - the captured current one with only the
-    /// executable swapped for the new <c>pg_ctl.exe</c> (REQ-7.3.1; REQ-7.2.5). A null or blank original
-    /// (the service could not be queried), or one with an unterminated quote, is rebuilt from the server's
-    /// own parameters; an original already pointing at the new <c>pg_ctl.exe</c> yields null, which tells
-    /// the caller to leave the registration untouched.
+    /// executable swapped for the new <c>pg_ctl.exe</c> (REQ-7.3.1; REQ-7.2.5), or for the old one on
+    /// rollback. A null or blank original (the service could not be queried), or one with an unterminated
+    /// quote, is rebuilt from the server's own parameters; an original already pointing at the new
+    /// <c>pg_ctl.exe</c> yields null, which tells the caller to leave the registration untouched.
     /// </summary>
     public static string? RepointedBinPath(string original, string newPgBin, string dataDir, string serviceName)
     {

@@ -270,6 +270,21 @@ public class PgProvisionTests
         Assert.Equal(exit == 0 && active == "16" && retained == "15", runner.Calls.Contains("sc.exe stop SvcPg"));
     }
 
+    [Fact]
+    public void RollbackMajor_after_an_upgrade_puts_the_service_back_on_the_old_binaries_and_starts_it()
+    {
+        // As a major upgrade left it: the 16 cluster in place, the 15 one retained, the service on /pg16.
+        fs.Files[Data + "/PG_VERSION"] = "16\n";
+        fs.Files[Data + ".pre-upgrade/PG_VERSION"] = "15\n";
+        runner.Answers["sc.exe qc"] = new(0, "BINARY_PATH_NAME   : \"/pg16/pg_ctl.exe\" runservice -N \"SvcPg\" -D \"/pg/data\"");
+
+        Assert.Equal(0, Upgrader(withLock: false).RollbackMajor(new MajorRollbackOptions(Data, Svc, OldPgBin: "/pg15")));
+
+        Assert.Equal("15\n", fs.Files[Data + "/PG_VERSION"]);
+        InOrder(runner.Calls, "sc.exe stop SvcPg", "sc.exe config SvcPg binPath= \"/pg15/pg_ctl.exe\" runservice -N \"SvcPg\" -D \"/pg/data\"",
+            "sc.exe start SvcPg");
+    }
+
     // ---- uninstall ----
 
     [Theory]
